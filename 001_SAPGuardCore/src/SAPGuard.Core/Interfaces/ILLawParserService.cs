@@ -1,0 +1,16 @@
+using SAPGuard.Core.Entities;
+
+namespace SAPGuard.Core.Interfaces;
+
+/// <summary>
+/// Parses the SAP *LAW (License Audit Worksheet) output file.
+/// </summary>
+public interface ILLawParserService
+{
+    /// <summary>
+    /// Parses a *LAW file and extracts measurement data.
+    /// </summary>
+    /// <param name="filePath">Path to the *LAW .txt file.</param>
+    /// <returns>Structured measurement with user counts and engine quantities.</returns>
+    Task<LawMeasurement?> ParseLawFileAsync(string filePath);
+}

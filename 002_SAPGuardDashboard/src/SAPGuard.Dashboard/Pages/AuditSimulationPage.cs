@@ -1,0 +1,500 @@
+using Microsoft.AspNetCore.Components;
+using SAPGuard.Core.Interfaces;
+using SAPGuard.Core.Entities;
+using SAPGuard.Core.Enums;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace SAPGuard.Dashboard.Pages;
+
+[Route("/audit")]
+public class AuditSimulationPage : ComponentBase
+{
+    [Inject] private ILocalizationService Loc { get; set; } = null!;
+    [Inject] private ISapGuardLocalService Service { get; set; } = null!;
+    private AuditSimulationResult? _result;
+    private bool _isRunning = false;
+
+    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    {
+        __builder.OpenElement(0, "h2");
+        __builder.AddMarkupContent(1, "🔍 ");
+        __builder.AddContent(2, Loc.Get("AuditSimTitle"));
+        __builder.CloseElement();
+        if (_result == null && !_isRunning)
+        {
+            __builder.OpenElement(3, "div");
+            __builder.AddAttribute(4, "class", "audit-intro");
+            __builder.AddMarkupContent(5, "<div class=\"audit-intro-icon\">⚠\uFE0F</div>\n        ");
+            __builder.OpenElement(6, "h3");
+            __builder.AddContent(7, Loc.Get("SimulateAudit"));
+            __builder.CloseElement();
+            __builder.AddMarkupContent(8, "\n        ");
+            __builder.OpenElement(9, "p");
+            __builder.AddContent(10, Loc.Get("SimulateAuditDesc"));
+            __builder.CloseElement();
+            __builder.AddMarkupContent(11, "\n        ");
+            __builder.OpenElement(12, "button");
+            __builder.AddAttribute(13, "class", "btn btn-danger btn-lg");
+            __builder.AddAttribute(14, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new Func<Task>(this.RunSimulation)));
+            __builder.AddMarkupContent(15, "\n            🔍 ");
+            __builder.AddContent(16, Loc.Get("RunAuditSim"));
+            __builder.CloseElement();
+            __builder.CloseElement();
+        }
+        if (_isRunning)
+        {
+            __builder.OpenElement(17, "div");
+            __builder.AddAttribute(18, "class", "loading-bar");
+            __builder.AddMarkupContent(19, "<div class=\"spinner\"></div>\n        ");
+            __builder.OpenElement(20, "span");
+            __builder.AddContent(21, Loc.Get("SimulatingAudit"));
+            __builder.CloseElement();
+            __builder.CloseElement();
+        }
+        if (_result != null)
+        {
+            __builder.OpenElement(22, "div");
+            __builder.AddAttribute(23, "class", "shock-banner");
+            __builder.OpenElement(24, "div");
+            __builder.AddAttribute(25, "class", "shock-row");
+            __builder.OpenElement(26, "div");
+            __builder.AddAttribute(27, "class", "shock-card exposure");
+            __builder.OpenElement(28, "div");
+            __builder.AddAttribute(29, "class", "shock-label");
+            __builder.AddMarkupContent(30, "⚠\uFE0F ");
+            __builder.AddContent(31, Loc.Get("TotalAuditExposure"));
+            __builder.CloseElement();
+            __builder.AddMarkupContent(32, "\n                ");
+            __builder.OpenElement(33, "div");
+            __builder.AddAttribute(34, "class", "shock-value");
+            __builder.AddContent(35, "$");
+            __builder.AddContent(36, this._result.TotalRiskExposure.ToString("N0"));
+            __builder.CloseElement();
+            __builder.AddMarkupContent(37, "\n                ");
+            __builder.OpenElement(38, "div");
+            __builder.AddAttribute(39, "class", "shock-sub");
+            __builder.AddContent(40, Loc.Get("AuditExposureSub"));
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.AddMarkupContent(41, "\n            ");
+            __builder.OpenElement(42, "div");
+            __builder.AddAttribute(43, "class", "shock-card savings");
+            __builder.OpenElement(44, "div");
+            __builder.AddAttribute(45, "class", "shock-label");
+            __builder.AddMarkupContent(46, "💰 ");
+            __builder.AddContent(47, Loc.Get("PotentialSavings"));
+            __builder.CloseElement();
+            __builder.AddMarkupContent(48, "\n                ");
+            __builder.OpenElement(49, "div");
+            __builder.AddAttribute(50, "class", "shock-value");
+            __builder.AddContent(51, "$");
+            __builder.AddContent(52, this._result.TotalPotentialSavings.ToString("N0"));
+            __builder.CloseElement();
+            __builder.AddMarkupContent(53, "\n                ");
+            __builder.OpenElement(54, "div");
+            __builder.AddAttribute(55, "class", "shock-sub");
+            __builder.AddContent(56, Loc.Get("PotentialSavingsSub"));
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.AddMarkupContent(57, "\n            ");
+            __builder.OpenElement(58, "div");
+            __builder.AddAttribute(59, "class", "shock-card score");
+            __builder.OpenElement(60, "div");
+            __builder.AddAttribute(61, "class", "shock-label");
+            __builder.AddMarkupContent(62, "🛡\uFE0F ");
+            __builder.AddContent(63, Loc.Get("ComplianceScore"));
+            __builder.CloseElement();
+            __builder.AddMarkupContent(64, "\n                ");
+            __builder.OpenElement(65, "div");
+            __builder.AddAttribute(66, "class", "shock-value " + GetScoreClass(this._result.ComplianceScore));
+            __builder.AddContent(67, this._result.ComplianceScore);
+            __builder.AddContent(68, "%");
+            __builder.CloseElement();
+            __builder.AddMarkupContent(69, "\n                ");
+            __builder.OpenElement(70, "div");
+            __builder.AddAttribute(71, "class", "shock-sub");
+            __builder.AddContent(72, Loc.Get("ComplianceHealth"));
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.OpenElement(73, "div");
+            __builder.AddAttribute(74, "class", "section-card");
+            __builder.OpenElement(75, "h3");
+            __builder.AddMarkupContent(76, "👥 ");
+            __builder.AddContent(77, Loc.Get("UserRiskDistribution"));
+            __builder.AddContent(78, " (");
+            __builder.AddContent(79, this._result.TotalUsersAnalyzed);
+            __builder.AddContent(80, " ");
+            __builder.AddContent(81, Loc.Get("Analyzed"));
+            __builder.AddContent(82, ")");
+            __builder.CloseElement();
+            __builder.AddMarkupContent(83, "\n        ");
+            __builder.OpenElement(84, "div");
+            __builder.AddAttribute(85, "class", "risk-bars");
+            __builder.OpenElement(86, "div");
+            __builder.AddAttribute(87, "class", "risk-bar-row");
+            __builder.OpenElement(88, "span");
+            __builder.AddAttribute(89, "class", "risk-bar-label critical");
+            __builder.AddMarkupContent(90, "🔴 ");
+            __builder.AddContent(91, Loc.Get("Critical"));
+            __builder.CloseElement();
+            __builder.AddMarkupContent(92, "\n                ");
+            __builder.OpenElement(93, "div");
+            __builder.AddAttribute(94, "class", "risk-bar-track");
+            __builder.OpenElement(95, "div");
+            __builder.AddAttribute(96, "class", "risk-bar-fill critical");
+            __builder.AddAttribute(97, "style", "width: " + GetPercent(this._result.CriticalRiskUsers) + "%");
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.AddMarkupContent(98, "\n                ");
+            __builder.OpenElement(99, "span");
+            __builder.AddAttribute(100, "class", "risk-bar-count");
+            __builder.AddContent(101, this._result.CriticalRiskUsers);
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.AddMarkupContent(102, "\n            ");
+            __builder.OpenElement(103, "div");
+            __builder.AddAttribute(104, "class", "risk-bar-row");
+            __builder.OpenElement(105, "span");
+            __builder.AddAttribute(106, "class", "risk-bar-label high");
+            __builder.AddMarkupContent(107, "🟠 ");
+            __builder.AddContent(108, Loc.Get("High"));
+            __builder.CloseElement();
+            __builder.AddMarkupContent(109, "\n                ");
+            __builder.OpenElement(110, "div");
+            __builder.AddAttribute(111, "class", "risk-bar-track");
+            __builder.OpenElement(112, "div");
+            __builder.AddAttribute(113, "class", "risk-bar-fill high");
+            __builder.AddAttribute(114, "style", "width: " + GetPercent(this._result.HighRiskUsers) + "%");
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.AddMarkupContent(115, "\n                ");
+            __builder.OpenElement(116, "span");
+            __builder.AddAttribute(117, "class", "risk-bar-count");
+            __builder.AddContent(118, this._result.HighRiskUsers);
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.AddMarkupContent(119, "\n            ");
+            __builder.OpenElement(120, "div");
+            __builder.AddAttribute(121, "class", "risk-bar-row");
+            __builder.OpenElement(122, "span");
+            __builder.AddAttribute(123, "class", "risk-bar-label medium");
+            __builder.AddMarkupContent(124, "🟡 ");
+            __builder.AddContent(125, Loc.Get("Medium"));
+            __builder.CloseElement();
+            __builder.AddMarkupContent(126, "\n                ");
+            __builder.OpenElement(127, "div");
+            __builder.AddAttribute(128, "class", "risk-bar-track");
+            __builder.OpenElement(129, "div");
+            __builder.AddAttribute(130, "class", "risk-bar-fill medium");
+            __builder.AddAttribute(131, "style", "width: " + GetPercent(this._result.MediumRiskUsers) + "%");
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.AddMarkupContent(132, "\n                ");
+            __builder.OpenElement(133, "span");
+            __builder.AddAttribute(134, "class", "risk-bar-count");
+            __builder.AddContent(135, this._result.MediumRiskUsers);
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.AddMarkupContent(136, "\n            ");
+            __builder.OpenElement(137, "div");
+            __builder.AddAttribute(138, "class", "risk-bar-row");
+            __builder.OpenElement(139, "span");
+            __builder.AddAttribute(140, "class", "risk-bar-label safe");
+            __builder.AddMarkupContent(141, "🟢 ");
+            __builder.AddContent(142, Loc.Get("Safe"));
+            __builder.CloseElement();
+            __builder.AddMarkupContent(143, "\n                ");
+            __builder.OpenElement(144, "div");
+            __builder.AddAttribute(145, "class", "risk-bar-track");
+            __builder.OpenElement(146, "div");
+            __builder.AddAttribute(147, "class", "risk-bar-fill safe");
+            __builder.AddAttribute(148, "style", "width: " + GetPercent(this._result.SafeUsers) + "%");
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.AddMarkupContent(149, "\n                ");
+            __builder.OpenElement(150, "span");
+            __builder.AddAttribute(151, "class", "risk-bar-count");
+            __builder.AddContent(152, this._result.SafeUsers);
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.OpenElement(153, "div");
+            __builder.AddAttribute(154, "class", "section-card");
+            __builder.OpenElement(155, "h3");
+            __builder.AddMarkupContent(156, "📋 ");
+            __builder.AddContent(157, Loc.Get("AuditFindings"));
+            __builder.AddContent(158, " (");
+            __builder.AddContent(159, this._result.TopFindings.Count);
+            __builder.AddContent(160, ")");
+            __builder.CloseElement();
+            foreach (AuditFinding finding in (_result.TopFindings))
+            {
+                __builder.OpenElement(161, "div");
+                __builder.AddAttribute(162, "class", "finding-card " + finding.Severity.ToString().ToLower());
+                __builder.OpenElement(163, "div");
+                __builder.AddAttribute(164, "class", "finding-header");
+                __builder.OpenElement(165, "span");
+                __builder.AddAttribute(166, "class", "finding-severity " + finding.Severity.ToString().ToLower());
+                __builder.AddContent(167, GetSeverityIcon(finding.Severity));
+                __builder.AddContent(168, " ");
+                __builder.AddContent(169, Loc.Get(finding.Severity.ToString()));
+                __builder.CloseElement();
+                __builder.AddMarkupContent(170, "\n                    ");
+                __builder.OpenElement(171, "span");
+                __builder.AddAttribute(172, "class", "finding-category");
+                __builder.AddContent(173, finding.Category);
+                __builder.CloseElement();
+                if (finding.FinancialExposure > 0)
+                {
+                    __builder.OpenElement(174, "span");
+                    __builder.AddAttribute(175, "class", "finding-exposure");
+                    __builder.AddContent(176, "$");
+                    __builder.AddContent(177, finding.FinancialExposure.ToString("N0"));
+                    __builder.CloseElement();
+                }
+                __builder.CloseElement();
+                __builder.AddMarkupContent(178, "\n                ");
+                __builder.OpenElement(179, "div");
+                __builder.AddAttribute(180, "class", "finding-body");
+                __builder.OpenElement(181, "div");
+                __builder.AddAttribute(182, "class", "finding-text");
+                __builder.OpenElement(183, "strong");
+                __builder.AddContent(184, Loc.Get("Finding"));
+                __builder.AddContent(185, ":");
+                __builder.CloseElement();
+                __builder.AddContent(186, " ");
+                __builder.AddContent(187, finding.Finding);
+                __builder.CloseElement();
+                __builder.AddMarkupContent(188, "\n                    ");
+                __builder.OpenElement(189, "div");
+                __builder.AddAttribute(190, "class", "finding-impact");
+                __builder.OpenElement(191, "strong");
+                __builder.AddContent(192, Loc.Get("Impact"));
+                __builder.AddContent(193, ":");
+                __builder.CloseElement();
+                __builder.AddContent(194, " ");
+                __builder.AddContent(195, finding.Impact);
+                __builder.CloseElement();
+                __builder.AddMarkupContent(196, "\n                    ");
+                __builder.OpenElement(197, "div");
+                __builder.AddAttribute(198, "class", "finding-remediation");
+                __builder.OpenElement(199, "strong");
+                __builder.AddContent(200, Loc.Get("Remediation"));
+                __builder.AddContent(201, ":");
+                __builder.CloseElement();
+                __builder.AddContent(202, " ");
+                __builder.AddContent(203, finding.Remediation);
+                __builder.CloseElement();
+                if (!string.IsNullOrEmpty(finding.SapNoteReference))
+                {
+                    __builder.OpenElement(204, "div");
+                    __builder.AddAttribute(205, "class", "finding-note");
+                    __builder.AddMarkupContent(206, "📎 ");
+                    __builder.AddContent(207, finding.SapNoteReference);
+                    __builder.CloseElement();
+                }
+                __builder.CloseElement();
+                __builder.CloseElement();
+            }
+            __builder.CloseElement();
+            if (this._result.LicenseGaps.Count > 0)
+            {
+                __builder.OpenElement(208, "div");
+                __builder.AddAttribute(209, "class", "section-card");
+                __builder.OpenElement(210, "h3");
+                __builder.AddMarkupContent(211, "📊 ");
+                __builder.AddContent(212, Loc.Get("LicenseGapAnalysis"));
+                __builder.CloseElement();
+                __builder.AddMarkupContent(213, "\n            ");
+                __builder.OpenElement(214, "table");
+                __builder.AddAttribute(215, "class", "data-table");
+                __builder.OpenElement(216, "thead");
+                __builder.OpenElement(217, "tr");
+                __builder.OpenElement(218, "th");
+                __builder.AddContent(219, Loc.Get("LicenseType"));
+                __builder.CloseElement();
+                __builder.AddMarkupContent(220, "\n                        ");
+                __builder.OpenElement(221, "th");
+                __builder.AddContent(222, Loc.Get("CurrentCount"));
+                __builder.CloseElement();
+                __builder.AddMarkupContent(223, "\n                        ");
+                __builder.OpenElement(224, "th");
+                __builder.AddContent(225, Loc.Get("RequiredCount"));
+                __builder.CloseElement();
+                __builder.AddMarkupContent(226, "\n                        ");
+                __builder.OpenElement(227, "th");
+                __builder.AddContent(228, Loc.Get("GapCol"));
+                __builder.CloseElement();
+                __builder.AddMarkupContent(229, "\n                        ");
+                __builder.OpenElement(230, "th");
+                __builder.AddContent(231, Loc.Get("FinancialImpact"));
+                __builder.CloseElement();
+                __builder.CloseElement();
+                __builder.CloseElement();
+                __builder.AddMarkupContent(232, "\n                ");
+                __builder.OpenElement(233, "tbody");
+                foreach (KeyValuePair<SapLicenseType, LicenseGap> keyValuePair in Enumerable.OrderByDescending<KeyValuePair<SapLicenseType, LicenseGap>, decimal>(_result.LicenseGaps,(KeyValuePair<SapLicenseType, LicenseGap> g) => Math.Abs(g.Value.FinancialImpact)))
+                {
+                    var (license, gap) = keyValuePair;
+                    __builder.OpenElement(234, "tr");
+                    __builder.AddAttribute(235, "class", gap.IsUnderLicensed ? "row-danger" : gap.IsOverLicensed ? "row-info" : "");
+                    __builder.OpenElement(236, "td");
+                    __builder.AddContent(237, license);
+                    __builder.CloseElement();
+                    __builder.AddMarkupContent(238, "\n                            ");
+                    __builder.OpenElement(239, "td");
+                    __builder.AddContent(240, gap.CurrentCount);
+                    __builder.CloseElement();
+                    __builder.AddMarkupContent(241, "\n                            ");
+                    __builder.OpenElement(242, "td");
+                    __builder.AddContent(243, gap.RequiredCount);
+                    __builder.CloseElement();
+                    __builder.AddMarkupContent(244, "\n                            ");
+                    __builder.OpenElement(245, "td");
+                    __builder.AddAttribute(246, "class", gap.Gap > 0 ? "text-danger" : gap.Gap < 0 ? "text-success" : "");
+                    __builder.AddContent(247, gap.Gap > 0 ? "+" : "");
+                    __builder.AddContent(248, gap.Gap);
+                    __builder.AddMarkupContent(249, "\n                                ");
+                    __builder.AddContent(250, gap.IsUnderLicensed ? "⚠\uFE0F " + Loc.Get("UnderLabel") : gap.IsOverLicensed ? "💰 " + Loc.Get("OverLabel") : "✅");
+                    __builder.CloseElement();
+                    __builder.AddMarkupContent(251, "\n                            ");
+                    __builder.OpenElement(252, "td");
+                    __builder.AddContent(253, "$");
+                    __builder.AddContent(254, gap.FinancialImpact.ToString("N0"));
+                    __builder.CloseElement();
+                    __builder.CloseElement();
+                }
+                __builder.CloseElement();
+                __builder.CloseElement();
+                __builder.CloseElement();
+            }
+            __builder.OpenElement(255, "div");
+            __builder.AddAttribute(256, "class", "section-card");
+            __builder.OpenElement(257, "h3");
+            __builder.AddMarkupContent(258, "🔴 ");
+            __builder.AddContent(259, Loc.Get("TopRiskUsers"));
+            __builder.CloseElement();
+            __builder.AddMarkupContent(260, "\n        ");
+            __builder.OpenElement(261, "table");
+            __builder.AddAttribute(262, "class", "data-table");
+            __builder.OpenElement(263, "thead");
+            __builder.OpenElement(264, "tr");
+            __builder.OpenElement(265, "th");
+            __builder.AddContent(266, Loc.Get("UserName"));
+            __builder.CloseElement();
+            __builder.AddMarkupContent(267, "\n                    ");
+            __builder.OpenElement(268, "th");
+            __builder.AddContent(269, Loc.Get("RiskScore"));
+            __builder.CloseElement();
+            __builder.AddMarkupContent(270, "\n                    ");
+            __builder.OpenElement(271, "th");
+            __builder.AddContent(272, Loc.Get("ComplianceRiskCol"));
+            __builder.CloseElement();
+            __builder.AddMarkupContent(273, "\n                    ");
+            __builder.OpenElement(274, "th");
+            __builder.AddContent(275, Loc.Get("AuditExposureCol"));
+            __builder.CloseElement();
+            __builder.AddMarkupContent(276, "\n                    ");
+            __builder.OpenElement(277, "th");
+            __builder.AddContent(278, Loc.Get("FinancialRiskCol"));
+            __builder.CloseElement();
+            __builder.AddMarkupContent(279, "\n                    ");
+            __builder.OpenElement(280, "th");
+            __builder.AddContent(281, Loc.Get("BehavioralRiskCol"));
+            __builder.CloseElement();
+            __builder.AddMarkupContent(282, "\n                    ");
+            __builder.OpenElement(283, "th");
+            __builder.AddContent(284, Loc.Get("Confidence"));
+            __builder.CloseElement();
+            __builder.AddMarkupContent(285, "\n                    ");
+            __builder.OpenElement(286, "th");
+            __builder.AddContent(287, Loc.Get("Exposure"));
+            __builder.CloseElement();
+            __builder.AddMarkupContent(288, "\n                    ");
+            __builder.OpenElement(289, "th");
+            __builder.AddContent(290, Loc.Get("Explanation"));
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.AddMarkupContent(291, "\n            ");
+            __builder.OpenElement(292, "tbody");
+            foreach (UserRiskAssessment user in Enumerable.Take<UserRiskAssessment>(this._result.UserAssessments, 50))
+            {
+                __builder.OpenElement(293, "tr");
+                __builder.AddAttribute(294, "class", "risk-" + user.RiskBucket.ToString().ToLower());
+                __builder.OpenElement(295, "td");
+                __builder.OpenElement(296, "strong");
+                __builder.AddContent(297, user.UserName);
+                __builder.CloseElement();
+                __builder.CloseElement();
+                __builder.AddMarkupContent(298, "\n                        ");
+                __builder.OpenElement(299, "td");
+                __builder.OpenElement(300, "span");
+                __builder.AddAttribute(301, "class", "risk-score-badge " + user.RiskBucket.ToString().ToLower());
+                __builder.AddContent(302, user.RiskScore);
+                __builder.CloseElement();
+                __builder.CloseElement();
+                __builder.AddMarkupContent(303, "\n                        ");
+                __builder.OpenElement(304, "td");
+                __builder.AddContent(305, user.ComplianceRisk);
+                __builder.CloseElement();
+                __builder.AddMarkupContent(306, "\n                        ");
+                __builder.OpenElement(307, "td");
+                __builder.AddContent(308, user.AuditExposureRisk);
+                __builder.CloseElement();
+                __builder.AddMarkupContent(309, "\n                        ");
+                __builder.OpenElement(310, "td");
+                __builder.AddContent(311, user.FinancialRisk);
+                __builder.CloseElement();
+                __builder.AddMarkupContent(312, "\n                        ");
+                __builder.OpenElement(313, "td");
+                __builder.AddContent(314, user.BehavioralRisk);
+                __builder.CloseElement();
+                __builder.AddMarkupContent(315, "\n                        ");
+                __builder.OpenElement(316, "td");
+                __builder.AddContent(317, user.ConfidencePercent);
+                __builder.AddContent(318, "%");
+                __builder.CloseElement();
+                __builder.AddMarkupContent(319, "\n                        ");
+                __builder.OpenElement(320, "td");
+                __builder.AddAttribute(321, "class", "text-danger");
+                __builder.AddContent(322, "$");
+                __builder.AddContent(323, user.FinancialExposure.ToString("N0"));
+                __builder.CloseElement();
+                __builder.AddMarkupContent(324, "\n                        ");
+                __builder.OpenElement(325, "td");
+                __builder.AddAttribute(326, "class", "justification");
+                __builder.AddContent(327, user.Explanation);
+                __builder.CloseElement();
+                __builder.CloseElement();
+            }
+            __builder.CloseElement();
+            __builder.CloseElement();
+            __builder.CloseElement();
+        }
+    }
+
+    protected override void OnInitialized()
+    {
+        _result = Service.GetCachedAuditSimulation();
+    }
+
+    private async Task RunSimulation()
+    {
+        _isRunning = true;
+        StateHasChanged();
+        try { _result = await Service.RunAuditSimulationAsync(); } catch (Exception) { } finally { _isRunning = false; }
+    }
+
+    private string GetPercent(int count) => _result is not null && _result.TotalUsersAnalyzed != 0
+        ? ((double)count / _result.TotalUsersAnalyzed * 100).ToString("F0") : "0";
+
+    private static string GetScoreClass(int score) => score >= 80 ? "score-good" : score >= 60 ? "score-warning" : "score-critical";
+    private static string GetSeverityIcon(RiskBucket s) => s switch { RiskBucket.Critical => "🔴", RiskBucket.High => "🟠", RiskBucket.Medium => "🟡", _ => "🟢" };
+}
