@@ -30,7 +30,7 @@ public class ClassificationEngine : IClassificationEngine
     public SapLicenseType ClassifyTCode(string tCode)
     {
         if (string.IsNullOrWhiteSpace(tCode))
-            return SapLicenseType.NotLicensed;
+            return SapLicenseType.Unknown;
 
         tCode = tCode.Trim().ToUpperInvariant();
 
@@ -40,7 +40,7 @@ public class ClassificationEngine : IClassificationEngine
 
         // Skip custom Z/Y transactions
         if (tCode.StartsWith('Z') || tCode.StartsWith('Y'))
-            return SapLicenseType.NotLicensed;
+            return SapLicenseType.Unknown;
 
         // Layer 2: Pattern matching
         foreach (var rule in _patternRules)
@@ -56,34 +56,34 @@ public class ClassificationEngine : IClassificationEngine
     public ClassificationLayer GetClassificationLayer(string tCode)
     {
         if (string.IsNullOrWhiteSpace(tCode))
-            return ClassificationLayer.NoLicense;
+            return ClassificationLayer.Unclassified;
 
         tCode = tCode.Trim().ToUpperInvariant();
 
         if (_exactMatchDb.ContainsKey(tCode))
-            return ClassificationLayer.CuratedDatabase;
+            return ClassificationLayer.ExactMatch;
 
         if (tCode.StartsWith('Z') || tCode.StartsWith('Y'))
-            return ClassificationLayer.NoLicense;
+            return ClassificationLayer.Unclassified;
 
         foreach (var rule in _patternRules)
         {
             if (rule.Matches(tCode))
-                return ClassificationLayer.PatternMatching;
+                return ClassificationLayer.PatternMatch;
         }
 
-        return ClassificationLayer.TrafficHeuristic;
+        return ClassificationLayer.ActivityTypeMatch;
     }
 
     public SapLicenseType DetermineUserLicenseType(IEnumerable<string> tCodes)
     {
-        SapLicenseType highest = SapLicenseType.NotLicensed;
+        SapLicenseType highest = SapLicenseType.Unknown;
         int highestRank = 0;
 
         foreach (var tCode in tCodes)
         {
             var type = ClassifyTCode(tCode);
-            if (type == SapLicenseType.NotLicensed) continue;
+            if (type == SapLicenseType.Unknown) continue;
 
             var rank = GetTypeRank(type);
             if (rank > highestRank)
@@ -106,8 +106,8 @@ public class ClassificationEngine : IClassificationEngine
             return num switch
             {
                 1 or 2 => SapLicenseType.Professional,
-                3 => SapLicenseType.Limited,
-                _ => SapLicenseType.Limited
+                3 => SapLicenseType.LimitedProfessional,
+                _ => SapLicenseType.LimitedProfessional
             };
         }
 
@@ -116,21 +116,21 @@ public class ClassificationEngine : IClassificationEngine
             return (suffix[^1] - '0') switch
             {
                 1 or 2 => SapLicenseType.Professional,
-                3 => SapLicenseType.Limited,
-                _ => SapLicenseType.Limited
+                3 => SapLicenseType.LimitedProfessional,
+                _ => SapLicenseType.LimitedProfessional
             };
         }
 
-        return SapLicenseType.NotLicensed;
+        return SapLicenseType.Unknown;
     }
 
     private static int GetTypeRank(SapLicenseType type) => type switch
     {
         SapLicenseType.EmployeeSelfService => 1,
         SapLicenseType.Employee => 2,
-        SapLicenseType.FiCoOnly or SapLicenseType.MmOnly => 3,
-        SapLicenseType.MsSingle => 4,
-        SapLicenseType.Limited => 5,
+        SapLicenseType.Worker or SapLicenseType.Logistics => 3,
+        SapLicenseType.PlatformUser => 4,
+        SapLicenseType.LimitedProfessional => 5,
         SapLicenseType.Developer => 6,
         SapLicenseType.Professional => 7,
         _ => 0
@@ -138,26 +138,26 @@ public class ClassificationEngine : IClassificationEngine
 
     private static List<PatternRule> BuildPatternRules() =>
     [
-        new("FBL", SapModule.FI, SapLicenseType.Limited),
+        new("FBL", SapModule.FI, SapLicenseType.LimitedProfessional),
         new("FB", SapModule.FI, SapLicenseType.Professional),
         new("FK", SapModule.FI, SapLicenseType.Professional),
-        new("FS", SapModule.FI, SapLicenseType.Professional, SapLicenseType.Limited),
-        new("KS", SapModule.CO, SapLicenseType.Professional, SapLicenseType.Limited),
+        new("FS", SapModule.FI, SapLicenseType.Professional, SapLicenseType.LimitedProfessional),
+        new("KS", SapModule.CO, SapLicenseType.Professional, SapLicenseType.LimitedProfessional),
         new("KP", SapModule.CO, SapLicenseType.Professional),
-        new("ME", SapModule.MM, SapLicenseType.Professional, SapLicenseType.Limited),
+        new("ME", SapModule.MM, SapLicenseType.Professional, SapLicenseType.LimitedProfessional),
         new("MB", SapModule.MM, SapLicenseType.Professional),
         new("MI", SapModule.MM, SapLicenseType.Professional),
-        new("MM", SapModule.MM, SapLicenseType.Professional, SapLicenseType.Limited),
-        new("VA", SapModule.SD, SapLicenseType.Professional, SapLicenseType.Limited),
+        new("MM", SapModule.MM, SapLicenseType.Professional, SapLicenseType.LimitedProfessional),
+        new("VA", SapModule.SD, SapLicenseType.Professional, SapLicenseType.LimitedProfessional),
         new("VL", SapModule.SD, SapLicenseType.Professional),
-        new("VF", SapModule.SD, SapLicenseType.Professional, SapLicenseType.Limited),
+        new("VF", SapModule.SD, SapLicenseType.Professional, SapLicenseType.LimitedProfessional),
         new("CO", SapModule.PP, SapLicenseType.Professional),
         new("MD", SapModule.PP, SapLicenseType.Professional),
-        new("CR", SapModule.PP, SapLicenseType.Professional, SapLicenseType.Limited),
-        new("IW", SapModule.PM, SapLicenseType.Professional, SapLicenseType.Limited),
+        new("CR", SapModule.PP, SapLicenseType.Professional, SapLicenseType.LimitedProfessional),
+        new("IW", SapModule.PM, SapLicenseType.Professional, SapLicenseType.LimitedProfessional),
         new("IA", SapModule.PM, SapLicenseType.Professional),
         new("QA", SapModule.QM, SapLicenseType.Professional),
-        new("QM", SapModule.QM, SapLicenseType.Professional, SapLicenseType.Limited),
+        new("QM", SapModule.QM, SapLicenseType.Professional, SapLicenseType.LimitedProfessional),
         new("PA", SapModule.HR, SapLicenseType.Professional, SapLicenseType.Employee),
         new("PT", SapModule.HR, SapLicenseType.Employee),
         new("CAT", SapModule.HR, SapLicenseType.Employee),
@@ -167,27 +167,27 @@ public class ClassificationEngine : IClassificationEngine
         new("PFCG", SapModule.BC, SapLicenseType.Professional),
         new("STMS", SapModule.BC, SapLicenseType.Professional),
         new("SE", SapModule.ABAP, SapLicenseType.Developer),
-        new("LT", SapModule.MM_IM, SapLicenseType.Professional),
-        new("LS", SapModule.MM_IM, SapLicenseType.Professional, SapLicenseType.Limited),
-        new("CJ", SapModule.PS, SapLicenseType.Professional, SapLicenseType.Limited),
-        new("CN", SapModule.PS, SapLicenseType.Professional, SapLicenseType.Limited),
+        new("LT", SapModule.WM, SapLicenseType.Professional),
+        new("LS", SapModule.WM, SapLicenseType.Professional, SapLicenseType.LimitedProfessional),
+        new("CJ", SapModule.PS, SapLicenseType.Professional, SapLicenseType.LimitedProfessional),
+        new("CN", SapModule.PS, SapLicenseType.Professional, SapLicenseType.LimitedProfessional),
     ];
 
     private static Dictionary<string, SapLicenseType> BuildExactMatchDb() => new(StringComparer.OrdinalIgnoreCase)
     {
         ["FB01"] = SapLicenseType.Professional, ["FB02"] = SapLicenseType.Professional,
-        ["FB03"] = SapLicenseType.Limited, ["FB50"] = SapLicenseType.Professional,
+        ["FB03"] = SapLicenseType.LimitedProfessional, ["FB50"] = SapLicenseType.Professional,
         ["F-22"] = SapLicenseType.Professional, ["F-43"] = SapLicenseType.Professional,
-        ["FS10N"] = SapLicenseType.Limited, ["FBL1N"] = SapLicenseType.Limited,
-        ["FBL3N"] = SapLicenseType.Limited, ["FBL5N"] = SapLicenseType.Limited,
+        ["FS10N"] = SapLicenseType.LimitedProfessional, ["FBL1N"] = SapLicenseType.LimitedProfessional,
+        ["FBL3N"] = SapLicenseType.LimitedProfessional, ["FBL5N"] = SapLicenseType.LimitedProfessional,
         ["ME21N"] = SapLicenseType.Professional, ["ME22N"] = SapLicenseType.Professional,
-        ["ME23N"] = SapLicenseType.Limited, ["ME51N"] = SapLicenseType.Professional,
-        ["MIGO"] = SapLicenseType.Professional, ["MMBE"] = SapLicenseType.Limited,
+        ["ME23N"] = SapLicenseType.LimitedProfessional, ["ME51N"] = SapLicenseType.Professional,
+        ["MIGO"] = SapLicenseType.Professional, ["MMBE"] = SapLicenseType.LimitedProfessional,
         ["MM01"] = SapLicenseType.Professional, ["MM02"] = SapLicenseType.Professional,
-        ["MM03"] = SapLicenseType.Limited, ["VA01"] = SapLicenseType.Professional,
-        ["VA02"] = SapLicenseType.Professional, ["VA03"] = SapLicenseType.Limited,
+        ["MM03"] = SapLicenseType.LimitedProfessional, ["VA01"] = SapLicenseType.Professional,
+        ["VA02"] = SapLicenseType.Professional, ["VA03"] = SapLicenseType.LimitedProfessional,
         ["VL01N"] = SapLicenseType.Professional, ["VF01"] = SapLicenseType.Professional,
-        ["VF03"] = SapLicenseType.Limited, ["PA20"] = SapLicenseType.Employee,
+        ["VF03"] = SapLicenseType.LimitedProfessional, ["PA20"] = SapLicenseType.Employee,
         ["PA30"] = SapLicenseType.Professional, ["CATS"] = SapLicenseType.Employee,
         ["PT62"] = SapLicenseType.Employee, ["SM37"] = SapLicenseType.Professional,
         ["SM21"] = SapLicenseType.Professional, ["ST03N"] = SapLicenseType.Professional,
@@ -195,24 +195,24 @@ public class ClassificationEngine : IClassificationEngine
         ["STMS"] = SapLicenseType.Professional, ["SM59"] = SapLicenseType.Professional,
         ["SE38"] = SapLicenseType.Developer, ["SE80"] = SapLicenseType.Developer,
         ["SE37"] = SapLicenseType.Developer, ["SE11"] = SapLicenseType.Developer,
-        ["SE16"] = SapLicenseType.Limited, ["SE16N"] = SapLicenseType.Limited,
-        ["SU53"] = SapLicenseType.Limited, ["SPRO"] = SapLicenseType.Professional,
+        ["SE16"] = SapLicenseType.LimitedProfessional, ["SE16N"] = SapLicenseType.LimitedProfessional,
+        ["SU53"] = SapLicenseType.LimitedProfessional, ["SPRO"] = SapLicenseType.Professional,
         ["SM30"] = SapLicenseType.Professional, ["SM31"] = SapLicenseType.Professional,
         ["SE93"] = SapLicenseType.Developer, ["CO01"] = SapLicenseType.Professional,
-        ["CO02"] = SapLicenseType.Professional, ["CO03"] = SapLicenseType.Limited,
+        ["CO02"] = SapLicenseType.Professional, ["CO03"] = SapLicenseType.LimitedProfessional,
         ["MD04"] = SapLicenseType.Professional, ["CS01"] = SapLicenseType.Professional,
-        ["CS02"] = SapLicenseType.Professional, ["CS03"] = SapLicenseType.Limited,
+        ["CS02"] = SapLicenseType.Professional, ["CS03"] = SapLicenseType.LimitedProfessional,
         ["IW31"] = SapLicenseType.Professional, ["IW32"] = SapLicenseType.Professional,
-        ["IW33"] = SapLicenseType.Limited, ["IW21"] = SapLicenseType.Professional,
-        ["IW22"] = SapLicenseType.Professional, ["IW23"] = SapLicenseType.Limited,
+        ["IW33"] = SapLicenseType.LimitedProfessional, ["IW21"] = SapLicenseType.Professional,
+        ["IW22"] = SapLicenseType.Professional, ["IW23"] = SapLicenseType.LimitedProfessional,
         ["QA01"] = SapLicenseType.Professional, ["QA02"] = SapLicenseType.Professional,
-        ["QA03"] = SapLicenseType.Limited, ["LT01"] = SapLicenseType.Professional,
-        ["LT0A"] = SapLicenseType.Professional, ["LS03N"] = SapLicenseType.Limited,
+        ["QA03"] = SapLicenseType.LimitedProfessional, ["LT01"] = SapLicenseType.Professional,
+        ["LT0A"] = SapLicenseType.Professional, ["LS03N"] = SapLicenseType.LimitedProfessional,
         ["CJ01"] = SapLicenseType.Professional, ["CJ02"] = SapLicenseType.Professional,
-        ["CJ03"] = SapLicenseType.Limited, ["CJ20N"] = SapLicenseType.Professional,
+        ["CJ03"] = SapLicenseType.LimitedProfessional, ["CJ20N"] = SapLicenseType.Professional,
         ["CN01"] = SapLicenseType.Professional, ["CN02"] = SapLicenseType.Professional,
-        ["CN03"] = SapLicenseType.Limited, ["NWBC"] = SapLicenseType.Limited,
-        ["/UI2/FLP"] = SapLicenseType.Limited,
+        ["CN03"] = SapLicenseType.LimitedProfessional, ["NWBC"] = SapLicenseType.LimitedProfessional,
+        ["/UI2/FLP"] = SapLicenseType.LimitedProfessional,
     };
 }
 
@@ -223,12 +223,12 @@ internal class PatternRule
     public SapLicenseType DefaultType { get; }
     public SapLicenseType DisplayType { get; }
 
-    public PatternRule(string prefix, SapModule module, SapLicenseType defaultType, SapLicenseType displayType = SapLicenseType.NotLicensed)
+    public PatternRule(string prefix, SapModule module, SapLicenseType defaultType, SapLicenseType displayType = SapLicenseType.Unknown)
     {
         Prefix = prefix.ToUpperInvariant();
         Module = module;
         DefaultType = defaultType;
-        DisplayType = displayType == SapLicenseType.NotLicensed ? defaultType : displayType;
+        DisplayType = displayType == SapLicenseType.Unknown ? defaultType : displayType;
     }
 
     public bool Matches(string tCode) =>

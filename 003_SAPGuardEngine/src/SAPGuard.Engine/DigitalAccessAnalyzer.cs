@@ -35,7 +35,7 @@ public class DigitalAccessAnalyzer : IDigitalAccessAnalyzer
                 entries.Add(new DigitalAccessEntry
                 {
                     AccessType = user.UserType == SapUserType.Communication
-                        ? IndirectAccessType.ThinClient : IndirectAccessType.RpaBot,
+                        ? IndirectAccessType.RFC_BAPI : IndirectAccessType.BotRPA,
                     SourceSystem = user.UserName,
                     Description = $"Non-dialog user (USTYP={user.UserType}) with " +
                                   $"{user.TCodeUsages.Count} T-Code executions — possible indirect access",
@@ -65,13 +65,13 @@ public class DigitalAccessAnalyzer : IDigitalAccessAnalyzer
 
         return dest.RfcType.ToUpperInvariant() switch
         {
-            "3" when ContainsAny(desc, "SALESFORCE", "CRM", "SERVICENOW", "SUCCESSFACTORS") => IndirectAccessType.CrmSfa,
-            "3" when ContainsAny(desc, "EDI", "B2B", "IDOC") => IndirectAccessType.B2bEdi,
-            "3" when ContainsAny(desc, "RPA", "BOT", "AUTOMATION", "UIP") => IndirectAccessType.RpaBot,
-            "3" when ContainsAny(desc, "PORTAL", "FIORI", "LAUNCHPAD") => IndirectAccessType.Portal,
-            "H" => IndirectAccessType.ThinClient,
-            "G" or "W" => IndirectAccessType.ApiMiddleware,
-            "3" => IndirectAccessType.ThinClient,
+            "3" when ContainsAny(desc, "SALESFORCE", "CRM", "SERVICENOW", "SUCCESSFACTORS") => IndirectAccessType.ThirdPartyIntegration,
+            "3" when ContainsAny(desc, "EDI", "B2B", "IDOC") => IndirectAccessType.EDI_B2B,
+            "3" when ContainsAny(desc, "RPA", "BOT", "AUTOMATION", "UIP") => IndirectAccessType.BotRPA,
+            "3" when ContainsAny(desc, "PORTAL", "FIORI", "LAUNCHPAD") => IndirectAccessType.PortalAccess,
+            "H" => IndirectAccessType.RFC_BAPI,
+            "G" or "W" => IndirectAccessType.WebService,
+            "3" => IndirectAccessType.RFC_BAPI,
             _ => IndirectAccessType.None
         };
     }
@@ -79,9 +79,9 @@ public class DigitalAccessAnalyzer : IDigitalAccessAnalyzer
     private static RiskLevel AssessRfcRisk(RfcDestination dest)
     {
         if (dest.RfcType is "G" or "W") return RiskLevel.High;
-        if (dest.AccessType is IndirectAccessType.CrmSfa or IndirectAccessType.RpaBot) return RiskLevel.High;
-        if (dest.AccessType == IndirectAccessType.B2bEdi) return RiskLevel.Medium;
-        if (dest.AccessType == IndirectAccessType.None) return RiskLevel.None;
+        if (dest.AccessType is IndirectAccessType.ThirdPartyIntegration or IndirectAccessType.BotRPA) return RiskLevel.High;
+        if (dest.AccessType == IndirectAccessType.EDI_B2B) return RiskLevel.Medium;
+        if (dest.AccessType == IndirectAccessType.None) return RiskLevel.Safe;
         return RiskLevel.Medium;
     }
 

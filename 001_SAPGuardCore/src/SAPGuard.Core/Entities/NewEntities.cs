@@ -51,3 +51,45 @@ public class St03nUsageRecord
     public int    ExecutionCount  { get; set; }
     public int    ResponseTime    { get; set; }
 }
+
+// ── USR06 — USMM licence type per user ───────────────────────────────────────
+/// <summary>
+/// SAP USR06 record. LicenseType holds the USMM licence type id (52, 53, 60 …).
+/// </summary>
+public class Usr06Record
+{
+    public string UserName       { get; set; } = string.Empty;
+    public string LicenseType    { get; set; } = string.Empty;
+    public string SurchargeKey   { get; set; } = string.Empty;
+    public string ValidFrom      { get; set; } = string.Empty;
+    public string ValidTo        { get; set; } = string.Empty;
+}
+
+// ── AGR_DEFINE — role definitions ────────────────────────────────────────────
+/// <summary>
+/// SAP AGR_DEFINE record: a role, its parent (derived roles) and its type.
+/// </summary>
+public class AgrDefineRecord
+{
+    public string RoleName       { get; set; } = string.Empty;
+    public string ParentRole     { get; set; } = string.Empty;
+    public string RoleType       { get; set; } = string.Empty;
+    public string Description    { get; set; } = string.Empty;
+}
+
+// ── EDIDC — IDoc control records ─────────────────────────────────────────────
+/// <summary>
+/// SAP EDIDC IDoc control record. Direction "1" is outbound, "2" inbound.
+/// </summary>
+public class EdidcRecord
+{
+    public string DocNum         { get; set; } = string.Empty;
+    public string MessageType    { get; set; } = string.Empty;
+    public string IdocType       { get; set; } = string.Empty;
+    public string Direction      { get; set; } = string.Empty;
+    public string PartnerNumber  { get; set; } = string.Empty;
+    public string PartnerType    { get; set; } = string.Empty;
+    public string Status         { get; set; } = string.Empty;
+    public string CreatedDate    { get; set; } = string.Empty;
+    public string CreatedTime    { get; set; } = string.Empty;
+}

@@ -1,3 +1,4 @@
+using SAPGuard.Core.Constants;
 using SAPGuard.Core.Enums;
 
 namespace SAPGuard.Core.Entities;
@@ -17,6 +18,7 @@ public class SapUser
     public DateTime?    LastLogonDate    { get; set; }
     public DateTime?    CreatedDate      { get; set; }
     public DateTime?    ValidUntil       { get; set; }
+    public int          InactivityThresholdDays { get; set; } = SapDefaults.DefaultInactivityDays;
 
     public List<UserRole>            Roles            { get; set; } = new();
     public List<UserTCodeUsage>      TCodeUsages      { get; set; } = new();
@@ -24,10 +26,31 @@ public class SapUser
 
     // ── Computed Helpers ──────────────────────────────────────────────────────
     public bool IsInactive => LastLogonDate.HasValue &&
-                              (DateTime.Now - LastLogonDate.Value).TotalDays > 90;
-    public bool IsLocked => LockStatus != UserLockStatus.Active;
+                              (DateTime.Now - LastLogonDate.Value).TotalDays > InactivityThresholdDays;
+    public bool IsLocked => LockStatus != UserLockStatus.Unlocked;
     public bool IsNonDialog => UserType is SapUserType.System or SapUserType.Communication or SapUserType.Reference;
-    public bool HasLicenseAssignment => CurrentLicenseType != SapLicenseType.None;
+    public bool HasLicenseAssignment => CurrentLicenseType != SapLicenseType.Unknown;
+}
+
+public class SapRole
+{
+    public int            Id                 { get; set; }
+    public string         RoleName           { get; set; } = string.Empty;
+    public string         Description        { get; set; } = string.Empty;
+    public SapModule      Module             { get; set; }
+    public SapLicenseType MinimumLicenseType { get; set; }
+}
+
+/// <summary>A role assigned to a user (AGR_USERS), active within its validity dates.</summary>
+public class UserRole
+{
+    public int       Id        { get; set; }
+    public string    UserName  { get; set; } = string.Empty;
+    public string    RoleName  { get; set; } = string.Empty;
+    public DateTime? ValidFrom { get; set; }
+    public DateTime? ValidTo   { get; set; }
+    public bool IsActive => (ValidFrom is null || ValidFrom <= DateTime.Now) &&
+                            (ValidTo is null || ValidTo >= DateTime.Now.Date);
 }
 
 public class RoleTCode
@@ -247,6 +270,20 @@ public class AuditSimulationResult
     public List<AuditFinding> TopFindings       { get; set; } = new();
     public List<UserRiskAssessment> UserAssessments { get; set; } = new();
     public Dictionary<SapLicenseType, LicenseGap> LicenseGaps  { get; set; } = new();
+}
+
+/// <summary>One ranked finding of the audit simulation.</summary>
+public class AuditFinding
+{
+    public int        Rank              { get; set; }
+    public string     Category          { get; set; } = string.Empty;
+    public string     Finding           { get; set; } = string.Empty;
+    public string     Impact            { get; set; } = string.Empty;
+    public string     Remediation       { get; set; } = string.Empty;
+    public RiskBucket Severity          { get; set; }
+    public decimal    FinancialExposure { get; set; }
+    public int        AffectedUsers     { get; set; }
+    public string     SapNoteReference  { get; set; } = string.Empty;
 }
 
 public class LicenseGap

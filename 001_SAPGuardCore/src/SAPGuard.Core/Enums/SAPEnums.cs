@@ -1,113 +1,74 @@
 namespace SAPGuard.Core.Enums;
 
-public enum SapUserType
+public enum DeploymentType
 {
-    Dialog        = 'A', // Normal named user
-    Service       = 'S', // Background / service account
-    Communication = 'C', // System-to-system (RFC back-channel)
-    System        = 'B', // Technical SAP system account
-    Reference     = 'L'  // Template account (never logged in directly)
+    OnPremise,
+    HostedPrivateCloud,
+    PublicCloud,
+    BYOL
 }
 
-public enum SapLicenseType
+public enum DigitalAccessDocType
 {
-    // ── Central / user-based licenses ────────────────────────────────────────
-    A = 1, // Professional (Full Use)
-    B, // Limited Professional
-    C, // Business Expert
-    D, // Employee Self-Service (ESS)
-    E, // Manager Self-Service (MSS)
-    F, // Self-Service Procurement (SRM-CLIENT)
-    G, // Contractor / Supplier (SRM-SUPP)
-    H, // Recruiting Candidate
-    I,  // Developer
-    J, // Portal-Only / Guest
-    K, // Limited Professional Brazil 20-80
-    L, // Limited Professional Brazil 50-50
-    M, // Collaboration / CRM Multi-Channel
-    N, // Analytics (BW People)
-    Q, // Information User (BW People)
-    R, // Quote Express
-
-    // ── Indirect / concurrent license ────────────────────────────────────────
-    IndirectAccessRequired,
-
-    // ── Add-on (object-level) licenses ───────────────────────────────────────
-    Niu, // Non-Industry-Specific User (Objects per App)
-    Iu,  // Industry-Specific User (per Industry Objects)
-    Addon,
-    Light,
-
-    // Kept for backward compatibility with older caller code:
-    Express,
-    Professional,
-    Starter,
-    None = 0
+    SalesOrder = 1,
+    PurchaseOrder = 2,
+    ServiceOrder = 3,
+    ManufacturingOrder = 4,
+    MaterialDocument = 5,
+    FinancialDocument = 6,
+    QualityDocument = 7,
+    PlantMaintenanceOrder = 8,
+    PayrollResults = 9
 }
 
-public enum UserLockStatus
+public enum EngineComplianceStatus
 {
-    Active,
-    LockedByUser,   // Explicit UFLAG = 128
-    LockedBySystem, // Failed logon threshold exceeded
-    Expired         // GLTGB reached
+    Compliant,
+    OverConsumed,
+    UnderUtilized,
+    Unused,
+    MeasurementError
+}
+
+public enum IndirectAccessType
+{
+    None,
+    RFC_BAPI,
+    IDoc,
+    WebService,
+    FioriExternal,
+    ThirdPartyIntegration,
+    BotRPA,
+    PortalAccess,
+    EDI_B2B,
+    MultiplexingViaServiceUser
 }
 
 public enum LicensingModel
 {
-    ClassicActive,   // 1 Active Classification
-    ModelA_Light,    // A-Grade / Light
-    RuleBased        // Advanced: T-Code + PFCG + Usage driven
+    Classic,
+    S4Hana
 }
 
 public enum OptimizationRule
 {
-    UnclassifiedUser,
-    ModelA_Light,
-    InactiveLongTerm,
-    EweInfoWorkerL,
-    EweConsultantI,
-    UpgradeToLimited,
-    IndirectAccess
-}
-
-public enum SapModule
-{
-    FI, CO, MM, SD, PP, HR, TR, DNO, ESM, ESO, WD, BASIS,
-    EWE,   // EWA Partn. Serv.
-    BW,    // Business Warehouse
-    CRM,   // Customer Relationship Management
-    HCM,   // Human Capital Management
-    GRC,   // Governance, Risk & Compliance
-    MDM,   // Master Data Management
-    PLM,   // Product Lifecycle Management
-    SCM,   // Supply Chain Management
-    SRM,   // Supplier Relationship Management
-    TM,    // Transportation Management
-    BRFplus, // Business Rule Framework
-    EWM,   // Extended Warehouse Management
-    PI,    // Process Integration
-    ME,    // Management of Enterprises
-    TRV,   // Travel Management
-    FM,    // Funds Management
-    Unknown
-}
-
-public enum ClassificationLayer
-{
-    CrossReference,
-    Ai,
-    ManualOverride
+    InactiveUsers = 1,
+    UsersWithoutAssignment = 2,
+    LockedLicensedUsers = 3,
+    LicensedNonDialogUsers = 4,
+    RoleBasedOptimization = 5,
+    TransactionBasedOptimization = 6,
+    UnusedEngines = 7
 }
 
 public enum RecommendationAction
 {
-    Upgrade,        // Needs higher license
-    Downgrade,      // Can use cheaper license
-    MarkInactive,   // No activity in >90d
-    Reclassify,     // Model A/B change
-    NoChange,       // Correctly licensed
-    FlagForReview   // Manual review required
+    NoChange,
+    Downgrade,
+    Upgrade,
+    Revoke,
+    Reclassify,
+    FlagForReview
 }
 
 public enum RiskLevel
@@ -119,33 +80,69 @@ public enum RiskLevel
     Critical = 80
 }
 
-public enum AppLanguage
+public enum S4HanaUseType
 {
-    Turkish,
-    English
+    Unknown,
+    S4Professional,
+    S4Functional,
+    S4Productivity,
+    S4Employee,
+    S4Developer
 }
 
-public enum DeploymentType
+public enum SapLicenseType
 {
-    OnPremise,
-    CloudPublic,
-    CloudPrivate
+    Unknown = 0,
+    Professional = 52,
+    LimitedProfessional = 53,
+    Developer = 60,
+    Employee = 70,
+    EmployeeSelfService = 71,
+    Worker = 80,
+    Logistics = 81,
+    PlatformUser = 90
 }
 
-public enum IndirectAccessType
+public enum SapModule
 {
-    FrontEnd,    // SAP GUI → SAP Ariba / SAP CRM
-    BackgroundBatch, // Queue managers
-    RfcBridged   // Non-SAP system initiating calls into SAP
+    Unknown,
+    FI,
+    CO,
+    MM,
+    SD,
+    PP,
+    PM,
+    QM,
+    HR,
+    BC,
+    ABAP,
+    WM,
+    PS,
+    CS,
+    CRM,
+    SCM,
+    BW,
+    GRC,
+    SRM,
+    EWM,
+    TM,
+    Fiori
 }
 
-public enum DigitalAccessDocType
+public enum SapUserType
 {
-    PurchaseOrder,
-    SalesOrder,
-    JournalEntry,
-    InvoiceMigo,
-    Other
+    Unknown = 0,
+    Dialog = 65,
+    System = 66,
+    Communication = 67,
+    Service = 83,
+    Reference = 76
 }
 
-public enum EngineComplianceStatus { Compliant, Warning, Critical }
+public enum UserLockStatus
+{
+    Unlocked = 0,
+    LockedByAdmin = 32,
+    LockedByFailedLogon = 64,
+    LockedByBoth = 128
+}

@@ -5,7 +5,7 @@ namespace SAPGuard.Core.Interfaces;
 /// <summary>
 /// Manages license activation, validation, and entitlement checks.
 /// </summary>
-public interface ILicenseService
+public partial interface ILicenseService
 {
     /// <summary>Gets current license status including remaining trial days.</summary>
     Task<LicenseInfo> GetLicenseInfoAsync();

@@ -13,3 +13,6 @@ public record OptimizerResult(
     Dictionary<string, string>                  Justifications,
     Dictionary<string, List<IndirectTCodeHit>>  IndirectTCodes,
     Dictionary<string, List<string>>            AlternativeReasons);
+
+/// <summary>An indirect T-Code reached through another system (only named by OptimizerResult).</summary>
+public record IndirectTCodeHit;

@@ -85,7 +85,7 @@ public class RiskEngine : IRiskEngine
         var (explanation, impact, saferOption, factors, snRefs) =
             BuildExplanation(user, features, recommendation, compliance, auditExposure, financial, behavioral);
 
-        var recommended = recommendation?.Action ?? RecommendationAction.NoAction;
+        var recommended = recommendation?.Action ?? RecommendationAction.NoChange;
         var safer = DetermineSaferAction(recommended, riskScore);
 
         var financialExposure = CalculateExposure(user, pricing);
@@ -215,7 +215,7 @@ public class RiskEngine : IRiskEngine
             score += 30;
 
         // Action required rule
-        if (rec != null && rec.Action == RecommendationAction.UpgradeNamedUser)
+        if (rec != null && rec.Action == RecommendationAction.Upgrade)
             score += 15;
 
         // Weigh mismatch
@@ -276,7 +276,7 @@ public class RiskEngine : IRiskEngine
         int score = (int)(costDiff / 7m);
 
         // Under-licensing adds financial impact (audit true-up risk)
-        if (rec.Action == RecommendationAction.UpgradeNamedUser)
+        if (rec.Action == RecommendationAction.Upgrade)
             score = Math.Min(100, score + 20);
 
         return Math.Clamp(score, 0, 100);
@@ -372,7 +372,7 @@ public class RiskEngine : IRiskEngine
             snRefs.Add("SAP Note 1702113 — Named User Types");
         }
 
-        if (rec != null && rec.Action == RecommendationAction.DowngradeLicense && f.CriticalTCodeUsageScore > 0)
+        if (rec != null && rec.Action == RecommendationAction.Downgrade && f.CriticalTCodeUsageScore > 0)
             factors.Add("Downgrade recommended but some critical T-Codes detected — verify before applying");
 
         string explanation = rec?.Justification ?? "No optimization recommendation";
@@ -382,24 +382,24 @@ public class RiskEngine : IRiskEngine
         // --- Impact: what changes if we act ---
         string impact = rec switch
         {
-            { Action: RecommendationAction.RevokeUser } =>
+            { Action: RecommendationAction.Revoke } =>
                 $"Revoking {rec.FromType} license saves ${rec.AnnualSavings:N0}/year with minimal audit risk",
-            { Action: RecommendationAction.DowngradeLicense } =>
+            { Action: RecommendationAction.Downgrade } =>
                 $"Downgrading {rec.FromType} → {rec.ToType} saves ${rec.AnnualSavings:N0}/year",
-            { Action: RecommendationAction.UpgradeNamedUser } =>
+            { Action: RecommendationAction.Upgrade } =>
                 $"Under-licensed: compliance risk of ${rec.ComplianceRisk:N0} if audited",
             _ => "License appears correctly allocated"
         };
 
         string saferOption = rec?.Action switch
         {
-            RecommendationAction.DowngradeLicense when f.CriticalTCodeUsageScore > 0 =>
+            RecommendationAction.Downgrade when f.CriticalTCodeUsageScore > 0 =>
                 "Monitor for 30 days before downgrading to confirm usage pattern",
-            RecommendationAction.RevokeUser when user.IsLocked =>
+            RecommendationAction.Revoke when user.IsLocked =>
                 "Account locked — revocation is low risk",
-            RecommendationAction.RevokeUser =>
+            RecommendationAction.Revoke =>
                 "Lock account first (SU01), wait 30 days, then revoke license if no activity",
-            RecommendationAction.DowngradeLicense =>
+            RecommendationAction.Downgrade =>
                 "Apply downgrade — low risk based on usage analysis",
             _ => "Maintain current license assignment"
         };
@@ -421,8 +421,8 @@ public class RiskEngine : IRiskEngine
             <= 60 => recommended,  // Medium: execute with monitoring
             _ => recommended switch // High risk: send the action to manual review
             {
-                RecommendationAction.DowngradeLicense => RecommendationAction.ManualReview,
-                RecommendationAction.RevokeUser => RecommendationAction.ManualReview,
+                RecommendationAction.Downgrade => RecommendationAction.FlagForReview,
+                RecommendationAction.Revoke => RecommendationAction.FlagForReview,
                 _ => recommended
             }
         };

@@ -70,7 +70,7 @@ public class ScenarioBuilder : IScenarioBuilder
             AnnualSavings = 0,
             ComplianceRiskExposure = 0,
             AvgRiskScore = 0,
-            OverallRisk = RiskBucket.Low,
+            OverallRisk = RiskBucket.Safe,
             ChangesRequired = 0,
             Changes = []
         };
@@ -178,7 +178,7 @@ public class ScenarioBuilder : IScenarioBuilder
                 .Where(c => c.RiskBucket >= RiskBucket.High)
                 .Sum(c => GetAnnualCost(c.FromType, pricing)),
             AvgRiskScore = avgRisk,
-            OverallRisk = avgRisk <= 30 ? RiskBucket.Low  :
+            OverallRisk = avgRisk <= 30 ? RiskBucket.Safe  :
                           avgRisk <= 60 ? RiskBucket.Medium :
                           avgRisk <= 80 ? RiskBucket.High   : RiskBucket.Critical,
             ChangesRequired = changes.Count,

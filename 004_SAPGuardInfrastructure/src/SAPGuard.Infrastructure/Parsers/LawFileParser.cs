@@ -137,16 +137,16 @@ public class LawFileParser : ILawFileParser
     private static EngineComplianceStatus DetermineEngineStatus(SapEngine engine)
     {
         if (engine.MeasuredQuantity == 0 && engine.LicensedQuantity > 0)
-            return EngineComplianceStatus.Inactive;
+            return EngineComplianceStatus.Unused;
 
         if (engine.IsSuspicious)
-            return EngineComplianceStatus.Suspicious;
+            return EngineComplianceStatus.MeasurementError;
 
         if (engine.Variance > 0)
-            return EngineComplianceStatus.Over;
+            return EngineComplianceStatus.OverConsumed;
 
         if (engine.Variance < -(engine.LicensedQuantity * 0.30m))
-            return EngineComplianceStatus.Under;
+            return EngineComplianceStatus.UnderUtilized;
 
         return EngineComplianceStatus.Compliant;
     }

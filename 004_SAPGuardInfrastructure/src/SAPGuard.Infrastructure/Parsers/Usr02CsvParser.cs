@@ -73,8 +73,8 @@ public class Usr02CsvParser : ICsvParser<SapUser>
             {
                 0 => UserLockStatus.Unlocked,
                 32 => UserLockStatus.LockedByAdmin,
-                64 => UserLockStatus.LockedByMonitor,
-                128 or 192 => UserLockStatus.LockedAndWrongPassword,
+                64 => UserLockStatus.LockedByFailedLogon,
+                128 or 192 => UserLockStatus.LockedByBoth,
                 _ when flags > 0 => UserLockStatus.LockedByAdmin,
                 _ => UserLockStatus.Unlocked,
             };
@@ -102,6 +102,33 @@ public class Usr02CsvParser : ICsvParser<SapUser>
             return date;
         }
         return null;
+    }
+
+    /// <summary>
+    /// Reads a header line, then maps each non-empty row through <paramref name="map"/>
+    /// (which reads a field by column name) and keeps the rows that pass <paramref name="keep"/>.
+    /// </summary>
+    internal static async Task<List<T>> ParseRowsAsync<T>(Stream stream, Func<Func<string, string>, T> map, Func<T, bool> keep)
+    {
+        var items = new List<T>();
+        using var reader = new StreamReader(stream);
+
+        var headerLine = await reader.ReadLineAsync();
+        if (headerLine is null) return items;
+
+        var colMap = BuildColumnMap(ParseCsvLine(headerLine));
+
+        while (await reader.ReadLineAsync() is { } line)
+        {
+            if (string.IsNullOrWhiteSpace(line)) continue;
+
+            var fields = ParseCsvLine(line);
+            var item = map(column => GetField(fields, colMap, column));
+            if (keep(item))
+                items.Add(item);
+        }
+
+        return items;
     }
 
     internal static string[] ParseCsvLine(string line)

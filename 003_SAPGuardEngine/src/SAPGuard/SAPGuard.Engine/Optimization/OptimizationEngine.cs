@@ -44,7 +44,7 @@ public class OptimizationEngine : IOptimizationEngine
                 tcodeSet.Add(usage.TCode);
 
             var optimalType = _classificationEngine.DetermineUserLicenseType(tcodeSet);
-            if (optimalType != SapLicenseType.NONE)
+            if (optimalType != SapLicenseType.Unknown)
                 user.RecommendedLicenseType = optimalType;
         }
 
@@ -76,7 +76,7 @@ public class OptimizationEngine : IOptimizationEngine
         var optimizedCost = CalculateOptimizedCost(
             input.Users, bestRecs, input.Pricing);
         var compliance = bestRecs
-            .Where(r => r.Action == RecommendationAction.UpgradeRequired)
+            .Where(r => r.Action == RecommendationAction.Upgrade)
             .Sum(r => r.ComplianceRisk);
 
         return new ComplianceAnalysis
@@ -86,9 +86,9 @@ public class OptimizationEngine : IOptimizationEngine
             InactiveUsers = input.Users.Count(u => u.IsInactive),
             LockedUsers = input.Users.Count(u => u.IsLocked),
             UnclassifiedUsers = input.Users.Count(u => !u.HasLicenseAssignment),
-            OverLicensedUsers = bestRecs.Count(r => r.Action == RecommendationAction.DowngradeOrRevoke),
-            UnderLicensedUsers = bestRecs.Count(r => r.Action == RecommendationAction.UpgradeRequired),
-            OptimallyLicensedUsers = input.Users.Count - bestRecs.Count(r => r.Action != RecommendationAction.None),
+            OverLicensedUsers = bestRecs.Count(r => r.Action is RecommendationAction.Downgrade or RecommendationAction.Revoke),
+            UnderLicensedUsers = bestRecs.Count(r => r.Action == RecommendationAction.Upgrade),
+            OptimallyLicensedUsers = input.Users.Count - bestRecs.Count(r => r.Action != RecommendationAction.NoChange),
             CurrentAnnualCost = currentCost,
             OptimizedAnnualCost = optimizedCost,
             ComplianceRiskExposure = compliance,
@@ -106,13 +106,13 @@ public class OptimizationEngine : IOptimizationEngine
     {
         return rule switch
         {
-            OptimizationRule.Rule1_InactiveUsers => Rule1_InactiveUsers(users, pricing),
-            OptimizationRule.Rule2_UnassignedUsers => Rule2_UnassignedUsers(users, pricing),
-            OptimizationRule.Rule3_LockedUsers => Rule3_LockedUsers(users, pricing),
-            OptimizationRule.Rule4_NonDialogUsers => Rule4_NonDialogUsers(users, pricing),
-            OptimizationRule.Rule5_RoleBased => Rule5_RoleBased(users, pricing),
-            OptimizationRule.Rule6_TransactionBased => Rule6_TransactionBased(users, pricing),
-            OptimizationRule.Rule7_VendorContractBased => [],
+            OptimizationRule.InactiveUsers => Rule1_InactiveUsers(users, pricing),
+            OptimizationRule.UsersWithoutAssignment => Rule2_UnassignedUsers(users, pricing),
+            OptimizationRule.LockedLicensedUsers => Rule3_LockedUsers(users, pricing),
+            OptimizationRule.LicensedNonDialogUsers => Rule4_NonDialogUsers(users, pricing),
+            OptimizationRule.RoleBasedOptimization => Rule5_RoleBased(users, pricing),
+            OptimizationRule.TransactionBasedOptimization => Rule6_TransactionBased(users, pricing),
+            OptimizationRule.UnusedEngines => [],
             _ => []
         };
     }
@@ -127,10 +127,10 @@ public class OptimizationEngine : IOptimizationEngine
             .Select(u => new UserRecommendation
             {
                 UserName = u.UserName,
-                Rule = OptimizationRule.Rule1_InactiveUsers,
+                Rule = OptimizationRule.InactiveUsers,
                 Action = RecommendationAction.Revoke,
                 FromType = u.CurrentLicenseType,
-                ToType = SapLicenseType.NONE,
+                ToType = SapLicenseType.Unknown,
                 AnnualSavings = GetAnnualSupport(u.CurrentLicenseType, pricing),
                 Justification =
                     $"No logon since {u.LastLogonDate?.ToString("yyyy-MM-dd")} ({(DateTime.Now - u.LastLogonDate!.Value).Days} days)",
@@ -148,18 +148,18 @@ public class OptimizationEngine : IOptimizationEngine
             .Where(u => !u.HasLicenseAssignment && u.UserType == SapUserType.Dialog)
             .Select(u =>
             {
-                var defaultTo = u.RecommendedLicenseType != SapLicenseType.NONE
+                var defaultTo = u.RecommendedLicenseType != SapLicenseType.Unknown
                     ? u.RecommendedLicenseType
-                    : SapLicenseType.NUTZER;
+                    : SapLicenseType.Employee;
                 return new UserRecommendation
                 {
                     UserName = u.UserName,
-                    Rule = OptimizationRule.Rule2_UnassignedUsers,
-                    Action = RecommendationAction.AssignLicense,
-                    FromType = SapLicenseType.PROFESSIONAL,
+                    Rule = OptimizationRule.UsersWithoutAssignment,
+                    Action = RecommendationAction.Reclassify,
+                    FromType = SapLicenseType.Professional,
                     ToType = defaultTo,
                     AnnualSavings =
-                        GetAnnualSupport(SapLicenseType.PROFESSIONAL, pricing) -
+                        GetAnnualSupport(SapLicenseType.Professional, pricing) -
                         GetAnnualSupport(defaultTo, pricing),
                     Justification =
                         "No license type assignment — defaults to Professional in SAP audit",
@@ -179,10 +179,10 @@ public class OptimizationEngine : IOptimizationEngine
             .Select(u => new UserRecommendation
             {
                 UserName = u.UserName,
-                Rule = OptimizationRule.Rule3_LockedUsers,
+                Rule = OptimizationRule.LockedLicensedUsers,
                 Action = RecommendationAction.Revoke,
                 FromType = u.CurrentLicenseType,
-                ToType = SapLicenseType.NONE,
+                ToType = SapLicenseType.Unknown,
                 AnnualSavings = GetAnnualSupport(u.CurrentLicenseType, pricing),
                 Justification =
                     $"Account locked (UFLAG={u.LockStatus}) but still consuming {u.CurrentLicenseType} license",
@@ -200,10 +200,10 @@ public class OptimizationEngine : IOptimizationEngine
             .Select(u => new UserRecommendation
             {
                 UserName = u.UserName,
-                Rule = OptimizationRule.Rule4_NonDialogUsers,
+                Rule = OptimizationRule.LicensedNonDialogUsers,
                 Action = RecommendationAction.Revoke,
                 FromType = u.CurrentLicenseType,
-                ToType = SapLicenseType.NONE,
+                ToType = SapLicenseType.Unknown,
                 AnnualSavings = GetAnnualSupport(u.CurrentLicenseType, pricing),
                 Justification =
                     $"System/Communication/Reference user (USTYP={u.UserType}) should not have Named User license",
@@ -220,14 +220,14 @@ public class OptimizationEngine : IOptimizationEngine
         users
             .Where(u => u.UserType == SapUserType.Dialog &&
                         u.HasLicenseAssignment &&
-                        u.RecommendedLicenseType != SapLicenseType.NONE &&
+                        u.RecommendedLicenseType != SapLicenseType.Unknown &&
                         GetTypeRank(u.RecommendedLicenseType) < GetTypeRank(u.CurrentLicenseType) &&
                         !u.IsInactive && !u.IsLocked)
             .Select(u => new UserRecommendation
             {
                 UserName = u.UserName,
-                Rule = OptimizationRule.Rule5_RoleBased,
-                Action = RecommendationAction.DowngradeOrRevoke,
+                Rule = OptimizationRule.RoleBasedOptimization,
+                Action = RecommendationAction.Downgrade,
                 FromType = u.CurrentLicenseType,
                 ToType = u.RecommendedLicenseType,
                 AnnualSavings =
@@ -255,14 +255,14 @@ public class OptimizationEngine : IOptimizationEngine
             {
                 var usageOptimal = _classificationEngine.DetermineUserLicenseType(
                     u.TCodeUsages.Select(t => t.TCode));
-                if (usageOptimal == SapLicenseType.NONE ||
+                if (usageOptimal == SapLicenseType.Unknown ||
                     GetTypeRank(usageOptimal) >= GetTypeRank(u.CurrentLicenseType))
                     return null!;
                 return new UserRecommendation
                 {
                     UserName = u.UserName,
-                    Rule = OptimizationRule.Rule6_TransactionBased,
-                    Action = RecommendationAction.DowngradeOrRevoke,
+                    Rule = OptimizationRule.TransactionBasedOptimization,
+                    Action = RecommendationAction.Downgrade,
                     FromType = u.CurrentLicenseType,
                     ToType = usageOptimal,
                     AnnualSavings =
@@ -318,7 +318,7 @@ public class OptimizationEngine : IOptimizationEngine
         List<SapUser> users, List<UserRecommendation> recs)
     {
         if (users.Count == 0) return 100;
-        var issues = recs.Count(r => r.Action != RecommendationAction.None);
+        var issues = recs.Count(r => r.Action != RecommendationAction.NoChange);
         double score = 1.0 - ((double)issues / users.Count);
         return (int)Math.Max(0, Math.Min(100, score * 100));
     }

@@ -2,7 +2,6 @@ using SAPGuard.Core.Constants;
 using SAPGuard.Core.Entities;
 using SAPGuard.Core.Enums;
 using SAPGuard.Core.Interfaces;
-using SAPGuard.Core.Models;
 
 namespace SAPGuard.Engine.Simulation;
 
@@ -43,7 +42,7 @@ public class AuditSimulator : IAuditSimulator
 
             SuspiciousEngines = engines.Count(e => e.IsSuspicious),
             EngineExposure = engines
-                .Where(e => e.ComplianceStatus == EngineComplianceStatus.OverLimit)
+                .Where(e => e.ComplianceStatus == EngineComplianceStatus.OverConsumed)
                 .Sum(e => e.Variance * 1000m),
 
             TopFindings = GenerateFindings(users, assessments, digitalAccess, engines, pricing)
@@ -59,7 +58,7 @@ public class AuditSimulator : IAuditSimulator
         // Unassigned dialog users — priced at Professional Full-Use
         decimal exposure = 0m;
 
-        var profAnnualCost = GetAnnualCost(SapLicenseType.ProfessionalFullUse, pricing);
+        var profAnnualCost = GetAnnualCost(SapLicenseType.Professional, pricing);
         var unassignedProfCount = users.Count(u => !u.HasLicenseAssignment && u.UserType == SapUserType.Dialog);
         exposure += unassignedProfCount * profAnnualCost;
 
@@ -94,7 +93,7 @@ public class AuditSimulator : IAuditSimulator
 
         foreach (var type in Enum.GetValues<SapLicenseType>())
         {
-            if (type == SapLicenseType.None) continue;
+            if (type == SapLicenseType.Unknown) continue;
 
             var currentCount = dialogUsers.Count(u => u.CurrentLicenseType == type);
             var requiredCount = dialogUsers.Count(u => u.RecommendedLicenseType == type);
@@ -138,7 +137,7 @@ public class AuditSimulator : IAuditSimulator
         var rank = 1;
 
         var dialogUsers = users.Where(u => u.UserType == SapUserType.Dialog).ToList();
-        var profAnnualCost = GetAnnualCost(SapLicenseType.ProfessionalFullUse, pricing);
+        var profAnnualCost = GetAnnualCost(SapLicenseType.Professional, pricing);
 
         // 1. Unclassified Users (dialog users without license assignment)
         var unclassifiedCount = dialogUsers.Count(u => !u.HasLicenseAssignment);

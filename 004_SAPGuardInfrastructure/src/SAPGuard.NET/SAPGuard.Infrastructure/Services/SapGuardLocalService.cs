@@ -193,12 +193,12 @@ public class SapGuardLocalService : ISapGuardLocalService
         var entries = records.GroupBy(r => new { r.MessageType, r.PartnerNumber, r.Direction })
             .Select(g => new DigitalAccessEntry
             {
-                AccessType = IndirectAccessType.IdocInbound,
+                AccessType = IndirectAccessType.IDoc,
                 Description = $"IDoc {g.Key.MessageType} — " +
                     $"{(g.Key.Direction == "1" ? "Outbound" : "Inbound")} — {g.Count()} documents",
                 SourceSystem = g.Key.PartnerNumber,
                 EstimatedDocumentCount = g.Count(),
-                RiskLevel = g.Count() > 100 ? RiskLevel.Medium : g.Count() > 10 ? RiskLevel.Low : RiskLevel.None
+                RiskLevel = g.Count() > 100 ? RiskLevel.Medium : g.Count() > 10 ? RiskLevel.Low : RiskLevel.Safe
             }).ToList();
         if (entries.Count > 0) await _daRepo.SaveEntriesAsync(entries);
         return records.Count;
@@ -486,12 +486,12 @@ public class SapGuardLocalService : ISapGuardLocalService
             return SapModule.QM;
         // HCM
         if (tc.StartsWith("PA") || tc.StartsWith("PT") || tc.StartsWith("CAT"))
-            return SapModule.HCM;
+            return SapModule.HR;
         // BASIS/Admin
         if (tc.StartsWith("SM") || tc.StartsWith("ST") || tc.StartsWith("SU") || tc.StartsWith("PFCG"))
-            return SapModule.Basis;
+            return SapModule.BC;
         // ABAP Dev
-        if (tc.StartsWith("SE")) return SapModule.ABAPDev;
+        if (tc.StartsWith("SE")) return SapModule.ABAP;
         // WM
         if (tc.StartsWith("LT") || tc.StartsWith("LS")) return SapModule.WM;
         // PS

@@ -85,6 +85,26 @@ public class LicenseService : ILicenseService
         catch { return false; }
     }
 
+    public Task InitializeTrialAsync()
+    {
+        InitializeTrial();
+        return Task.CompletedTask;
+    }
+
+    public Task<bool> ActivateLicenseAsync(string activationCode, string companyName) => ActivateAsync(activationCode);
+
+    public async Task<bool> IsLicenseValidAsync()
+    {
+        await LoadLicenseAsync();
+        return !IsTrialExpired;
+    }
+
+    public async Task<int> GetRemainingTrialDaysAsync()
+    {
+        await LoadLicenseAsync();
+        return TrialDaysRemaining;
+    }
+
     private async Task LoadLicenseAsync()
     {
         if (_cachedLicense != null) return;
