@@ -6,6 +6,8 @@ using SAPGuard.Engine.Classification;
 using SAPGuard.Engine.Optimization;
 using SAPGuard.Engine.Risk;
 using SAPGuard.Engine.Scenario;
+using SAPGuard.Engine.Simulation;
+using SAPGuard.Reports.Localization;
 
 namespace SAPGuard.Tests;
 
@@ -169,5 +171,40 @@ public class EngineTests
         Assert.Equal((IndirectAccessType.MultiplexingViaServiceUser, RiskLevel.High), entries["SVC"]);
         Assert.Equal(9, entries.Count);
         Assert.Equal((IndirectAccessType.None, RiskLevel.Safe), (destinations[^1].AccessType, destinations[^1].RiskLevel));
+    }
+
+    [Fact]
+    public void Audit_RanksFindingsBySeverityThenExposure()
+    {
+        var loc = new LocalizationService();
+        var users = new List<SapUser>
+        {
+            User("NOLIC", SapLicenseType.Unknown), User("IDLE", SapLicenseType.Professional, daysSinceLogon: 120),
+            User("LOCKED", SapLicenseType.Worker, lockStatus: UserLockStatus.LockedByBoth),
+            User("BATCH", SapLicenseType.Professional, SapUserType.System), User("DOWN", SapLicenseType.Professional),
+        };
+        var assessments = new List<UserRiskAssessment>
+        {
+            new() { UserName = "DOWN", RecommendedAction = RecommendationAction.Downgrade, PotentialSavings = 377m, RiskScore = 40 },
+            new() { UserName = "UP", RecommendedAction = RecommendationAction.Upgrade, FinancialExposure = 100m, RiskScore = 90 },
+        };
+        var access = new List<DigitalAccessEntry> { new() { SourceSystem = "SFDC", RiskLevel = RiskLevel.High }, new() { RiskLevel = RiskLevel.Safe } };
+        var engines = new List<SapEngine> { new() { EngineId = "E1", IsSuspicious = true, LicensedQuantity = 10, MeasuredQuantity = 12, ComplianceStatus = EngineComplianceStatus.OverConsumed } };
+
+        var result = new AuditSimulator(loc).Simulate(users, assessments, [], access, engines, new AppSettings { CompanyName = "ACME" });
+
+        Assert.Equal(
+            new[] { "Unclassified", "UnderLicensed", "DigitalAccess", "Engine", "Inactive", "OverLicensed", "Locked", "NonDialog" }.Select(k => loc.Get("AF.Cat." + k)),
+            result.TopFindings.Select(f => f.Category));
+        var unclassified = result.TopFindings[0];
+        Assert.Equal((1, RiskBucket.Critical, 3 * 707m, 1, "SAP Note 1539498"),
+            (unclassified.Rank, unclassified.Severity, unclassified.FinancialExposure, unclassified.AffectedUsers, unclassified.SapNoteReference));
+        Assert.Equal(loc.Get("AF.Find.Unclassified", 1), unclassified.Finding);
+        Assert.Equal((300m, 27000m, 707m), (result.TopFindings[1].FinancialExposure, result.TopFindings[2].FinancialExposure, result.TopFindings[4].FinancialExposure));
+        Assert.Equal((3 * (707m + 100m), 35, 1, 1), (result.TotalRiskExposure, result.ComplianceScore, result.CriticalRiskUsers, result.MediumRiskUsers));
+        Assert.Equal((1, 2000m), (result.IndirectAccessPoints, result.EngineExposure));
+        var professional = result.LicenseGaps[SapLicenseType.Professional];
+        Assert.Equal((2, 0, true), (professional.CurrentCount, professional.RequiredCount, professional.IsOverLicensed));
+        Assert.False(result.LicenseGaps.ContainsKey(SapLicenseType.Unknown));
     }
 }

@@ -282,13 +282,13 @@ public class PdfReportGenerator : IPdfReportGenerator
             // Keep stable order by rule enum order
             var ordered = new[] { "Rule1", "Rule2", "Rule3", "Rule4", "Rule5", "Rule6", "Rule7" };
             var orderedRules = new[] {
-                OptimizationRule.NormalizeInactiveUsers,
-                OptimizationRule.DowngradeUnusedPrivileged,
-                OptimizationRule.OptimizeDigitalAccess,
-                OptimizationRule.OptimizeEmployeeSelfService,
-                OptimizationRule.OptimizeShortTermIndividuals,
-                OptimizationRule.OptimizeDuplicateSystems,
-                OptimizationRule.SecurityExceptions
+                OptimizationRule.InactiveUsers,
+                OptimizationRule.UsersWithoutAssignment,
+                OptimizationRule.LockedLicensedUsers,
+                OptimizationRule.LicensedNonDialogUsers,
+                OptimizationRule.RoleBasedOptimization,
+                OptimizationRule.TransactionBasedOptimization,
+                OptimizationRule.UnusedEngines
             };
             for (int i = 0; i < ordered.Length; i++)
             {
