@@ -9,5 +9,7 @@ public interface ITCodeRepository
     Task SaveDefinitionsAsync(List<TCodeDefinition> definitions);
     Task SaveUsagesAsync(List<UserTCodeUsage> usages);
     Task<List<UserTCodeUsage>> GetUsagesByUserAsync(string userName);
+    Task SaveRoleTCodesAsync(List<RoleTCode> roleTCodes);
+    Task<List<RoleTCode>> GetRoleTCodesAsync();
     Task ClearAsync();
 }

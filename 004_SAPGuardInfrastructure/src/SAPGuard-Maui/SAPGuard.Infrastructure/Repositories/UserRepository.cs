@@ -15,7 +15,7 @@ public class UserRepository : IUserRepository
     {
         var conn = _db.GetConnection();
         using var cmd = conn.CreateCommand();
-        cmd.CommandText = "SELECT * FROM Users ORDER BY UserName";
+        cmd.CommandText = "SELECT u.*, s.InactivityThresholdDays FROM Users u LEFT JOIN Settings s ON s.Id = 1 ORDER BY u.UserName";
         using var reader = await cmd.ExecuteReaderAsync();
         var users = new List<SapUser>();
         while (await reader.ReadAsync())
@@ -29,7 +29,7 @@ public class UserRepository : IUserRepository
     {
         var conn = _db.GetConnection();
         using var cmd = conn.CreateCommand();
-        cmd.CommandText = "SELECT * FROM Users WHERE UserName = @u";
+        cmd.CommandText = "SELECT u.*, s.InactivityThresholdDays FROM Users u LEFT JOIN Settings s ON s.Id = 1 WHERE u.UserName = @u";
         cmd.Parameters.AddWithValue("@u", userName);
         using var reader = await cmd.ExecuteReaderAsync();
         return await reader.ReadAsync() ? MapUser(reader) : null;
@@ -96,7 +96,8 @@ VALUES (@un, @fn, @dept, @ut, @clt, @rlt, @ls, @lld, @cd, @vu, @sid, @cid)";
         CreatedDate = ParseNullableDate(r, "CreatedDate"),
         ValidUntil = ParseNullableDate(r, "ValidUntil"),
         SystemId = r.GetString(r.GetOrdinal("SystemId")),
-        ClientId = r.GetString(r.GetOrdinal("ClientId"))
+        ClientId = r.GetString(r.GetOrdinal("ClientId")),
+        InactivityThresholdDays = r.GetInt32(r.GetOrdinal("InactivityThresholdDays"))
     };
 
     private static SapUserType ParseUserType(string v) => v switch

@@ -38,6 +38,11 @@ public class SapGuardLocalService : ISapGuardLocalService
     private List<UserRiskAssessment>? _cachedRiskAssessments;
     private AuditSimulationResult? _cachedAuditSimulation;
     private ScenarioComparison? _cachedScenarios;
+    private ComplianceAnalysis? _latestAnalysis;
+
+    // Imports that clear a table (USR02, TSTC, RFCDES, AGR_USERS) run before the imports that add to it
+    private static readonly string[] ImportOrder =
+        ["USR02", "TSTC", "RFCDES", "AGR_USERS", "USR21", "USR06", "DEVACCESS", "AGR_TCODES", "AGR_1251", "AGR_DEFINE", "ST03N", "EDIDC"];
 
     private readonly Usr02CsvParser _usr02Parser = new();
     private readonly AgrUsersCsvParser _agrUsersParser = new();
@@ -91,6 +96,7 @@ public class SapGuardLocalService : ISapGuardLocalService
     public async Task<int> ImportRoleTCodesAsync(string filePath)
     {
         var roleTCodes = await _agrTCodesParser.ParseAsync(filePath);
+        await _tcodeRepo.SaveRoleTCodesAsync(roleTCodes);
         return roleTCodes.Count;
     }
 
@@ -176,8 +182,9 @@ public class SapGuardLocalService : ISapGuardLocalService
     public async Task<int> ImportAgr1251Async(string filePath)
     {
         var records = await _agr1251Parser.ParseAsync(filePath);
-        var roleTCodes = records.Where(r => !string.IsNullOrWhiteSpace(r.ValueLow))
+        var roleTCodes = records.Where(r => r.AuthObject.Equals("S_TCODE", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(r.ValueLow))
             .Select(r => new RoleTCode { RoleName = r.RoleName, TCode = r.ValueLow }).ToList();
+        await _tcodeRepo.SaveRoleTCodesAsync(roleTCodes);
         return roleTCodes.Count;
     }
 
@@ -234,6 +241,7 @@ public class SapGuardLocalService : ISapGuardLocalService
         var input = new AnalysisInput
         {
             Users = users,
+            RoleTCodes = await _tcodeRepo.GetRoleTCodesAsync(),
             TCodeDefinitions = tcodeDefs,
             LawMeasurement = _currentLawMeasurement,
             Pricing = pricing,
@@ -242,9 +250,12 @@ public class SapGuardLocalService : ISapGuardLocalService
         };
 
         var analysis = await _optimizationEngine.AnalyzeAsync(input);
+        await _userRepo.SaveUsersAsync(users); // risk, audit and scenarios read the recommended licence types back
 
-        // Generate digital access entries
-        var daEntries = _digitalAccessAnalyzer.Analyze(input.RfcDestinations, users);
+        // Generate digital access entries (those stored by an earlier run are not stored again)
+        var stored = (await _daRepo.GetEntriesAsync()).Select(e => (e.SourceSystem, e.AccessType, e.Description)).ToHashSet();
+        var daEntries = _digitalAccessAnalyzer.Analyze(input.RfcDestinations, users)
+            .Where(e => !stored.Contains((e.SourceSystem, e.AccessType, e.Description))).ToList();
         if (daEntries.Count > 0)
             await _daRepo.SaveEntriesAsync(daEntries);
 
@@ -255,6 +266,7 @@ public class SapGuardLocalService : ISapGuardLocalService
         settings.LastAnalysisDate = DateTime.UtcNow;
         await _settingsRepo.SaveAsync(settings);
 
+        _latestAnalysis = analysis;
         return analysis;
     }
 
@@ -346,8 +358,8 @@ public class SapGuardLocalService : ISapGuardLocalService
     public async Task<List<DigitalAccessEntry>> GetDigitalAccessEntriesAsync()
         => await _daRepo.GetEntriesAsync();
 
-    public async Task<ComplianceAnalysis?> GetLatestAnalysisAsync()
-        => null;
+    public Task<ComplianceAnalysis?> GetLatestAnalysisAsync()
+        => Task.FromResult(_latestAnalysis);
 
     public async Task<AppSettings> GetSettingsAsync() => await _settingsRepo.GetAsync();
     public async Task SaveSettingsAsync(AppSettings settings) => await _settingsRepo.SaveAsync(settings);
@@ -445,6 +457,7 @@ public class SapGuardLocalService : ISapGuardLocalService
         _cachedRiskAssessments = null;
         _cachedAuditSimulation = null;
         _cachedScenarios = null;
+        _latestAnalysis = null;
     }
 
     /// <summary>Returns a summary of what data has been loaded.</summary>
@@ -513,11 +526,17 @@ public class SapGuardLocalService : ISapGuardLocalService
         // Clear before import to avoid duplicates
         await ClearAllDataAsync();
 
+        var typedFiles = new List<(string File, string? Type)>();
         foreach (var file in csvFiles)
+        {
+            try { typedFiles.Add((file, await DetectFileTypeAsync(file))); }
+            catch { /* Skip files that cannot be read */ }
+        }
+
+        foreach (var (file, fileType) in typedFiles.OrderBy(f => Array.IndexOf(ImportOrder, f.Type)))
         {
             try
             {
-                var fileType = await DetectFileTypeAsync(file);
                 if (string.IsNullOrEmpty(fileType)) continue;
 
                 var count = fileType switch

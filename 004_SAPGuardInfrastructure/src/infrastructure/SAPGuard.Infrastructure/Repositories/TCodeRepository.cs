@@ -87,6 +87,35 @@ public class TCodeRepository : ITCodeRepository
         return items;
     }
 
+    public async Task SaveRoleTCodesAsync(List<RoleTCode> roleTCodes)
+    {
+        var conn = _db.GetConnection();
+        using var tx = conn.BeginTransaction();
+        using var cmd = conn.CreateCommand();
+        cmd.Transaction = tx;
+        cmd.CommandText = "INSERT INTO RoleTCodes (RoleName, TCode) VALUES (@r, @tc)";
+        foreach (var rt in roleTCodes)
+        {
+            cmd.Parameters.Clear();
+            cmd.Parameters.AddWithValue("@r", rt.RoleName);
+            cmd.Parameters.AddWithValue("@tc", rt.TCode);
+            await cmd.ExecuteNonQueryAsync();
+        }
+        tx.Commit();
+    }
+
+    public async Task<List<RoleTCode>> GetRoleTCodesAsync()
+    {
+        var conn = _db.GetConnection();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "SELECT * FROM RoleTCodes";
+        using var reader = await cmd.ExecuteReaderAsync();
+        var items = new List<RoleTCode>();
+        while (await reader.ReadAsync())
+            items.Add(new RoleTCode { Id = reader.GetInt32(0), RoleName = reader.GetString(reader.GetOrdinal("RoleName")), TCode = reader.GetString(reader.GetOrdinal("TCode")) });
+        return items;
+    }
+
     public async Task ClearAsync()
     {
         var conn = _db.GetConnection();
