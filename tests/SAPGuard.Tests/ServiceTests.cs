@@ -1,15 +1,7 @@
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using SAPGuard.Core.Enums;
-using SAPGuard.Engine.Analysis;
-using SAPGuard.Engine.Classification;
-using SAPGuard.Engine.Optimization;
-using SAPGuard.Engine.Risk;
-using SAPGuard.Engine.Scenario;
-using SAPGuard.Engine.Simulation;
-using SAPGuard.Infrastructure.Repositories;
-using SAPGuard.Infrastructure.Services;
-using SAPGuard.Reports.Excel;
-using SAPGuard.Reports.Localization;
-using SAPGuard.Reports.Pdf;
+using SAPGuard.Core.Interfaces;
 
 namespace SAPGuard.Tests;
 
@@ -46,20 +38,26 @@ public static class SapExports
     }
 }
 
+/// <summary>Settings for the program's services (Program.cs's registration): an encrypted database in a temp folder.</summary>
+public static class TestHost
+{
+    public static IConfiguration Settings(string dialogFolder) => new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+    {
+        ["SAPGuard:DatabasePath"] = Path.Combine(Directory.CreateTempSubdirectory("sapguard-db-").FullName, "sapguard.db"),
+        ["SAPGuard:DatabaseKey"] = "test-key",
+        ["SAPGuard:LicensePublicKeyXml"] = "",
+        ["SAPGuard:FileDialogFolder"] = dialogFolder,
+    }).Build();
+}
+
 public class ServiceTests
 {
-    private static async Task<(SapGuardLocalService Service, string DbPath)> CreateAsync()
+    private static async Task<(ISapGuardLocalService Service, string DbPath)> CreateAsync()
     {
-        var dbPath = Path.Combine(Directory.CreateTempSubdirectory("sapguard-db-").FullName, "sapguard.db");
-        var db = new DatabaseService(dbPath, "test-key");
-        await db.InitializeAsync();
-        var loc = new LocalizationService();
-        var classification = new ClassificationEngine();
-        var service = new SapGuardLocalService(new UserRepository(db), new RoleRepository(db), new TCodeRepository(db),
-            new RecommendationRepository(db), new EngineRepository(db), new DigitalAccessRepository(db), new SettingsRepository(db),
-            new OptimizationEngine(classification), classification, new DigitalAccessAnalyzer(), new RiskEngine(),
-            new AuditSimulator(loc), new ScenarioBuilder(), new PdfReportGenerator(loc), new ExcelReportGenerator(loc));
-        return (service, dbPath);
+        var settings = TestHost.Settings(Path.GetTempPath());
+        var services = new ServiceCollection().AddSapGuard(settings).BuildServiceProvider();
+        await services.StartSapGuardAsync();
+        return (services.GetRequiredService<ISapGuardLocalService>(), settings["SAPGuard:DatabasePath"]!);
     }
 
     private static (IndirectAccessType, string)[] Keys(IEnumerable<Core.Entities.DigitalAccessEntry> entries) =>

@@ -159,7 +159,7 @@ public class SettingsPage : ComponentBase
         builder.CloseElement();
         builder.AddMarkupContent(82, "\n                    ");
         builder.OpenElement(83, "option");
-        builder.AddAttribute(84, "value", LicensingModel.S4HANA);
+        builder.AddAttribute(84, "value", LicensingModel.S4Hana);
         builder.AddContent(85, Loc.Get("S4HANA"));
         builder.CloseElement();
         builder.CloseElement();
@@ -324,7 +324,7 @@ public class SettingsPage : ComponentBase
         if (_pricing.Count == 0)
         {
             _pricing = Enum.GetValues<SapLicenseType>()
-                .Where(t => t != SapLicenseType.None)
+                .Where(t => t != SapLicenseType.Unknown)
                 .Select(t => new LicensePricing
                 {
                     LicenseType = t,

@@ -327,7 +327,7 @@ public class ScenarioPage : ComponentBase
 
     private static string GetScenarioIcon(ScenarioType t) => t switch
     {
-        ScenarioType.CurrentState => "📌",
+        ScenarioType.Current => "📌",
         ScenarioType.Conservative => "🛡️",
         ScenarioType.Balanced => "⚖️",
         ScenarioType.Aggressive => "⚡",
