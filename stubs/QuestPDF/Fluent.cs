@@ -42,7 +42,8 @@ public sealed class PageDescriptor
     public void Size(PageSize size) => Model.Size = size;
     public void Margin(float value) => Model.Margin = value;
     public void DefaultTextStyle(Func<TextStyle, TextStyle> handler) => Model.DefaultStyle = handler(TextStyle.Default).Over(TextStyle.Default);
-    public void ContentFromRightToLeft() => Model.RightToLeft = true;
+    /// <summary>The stand-in lays every page out left to right (see Layout.cs).</summary>
+    public void ContentFromRightToLeft() { }
     public IContainer Header() => Model.Header;
     public IContainer Content() => Model.Content;
     public IContainer Footer() => Model.Footer;

@@ -86,7 +86,6 @@ internal sealed class PageModel
     public PageSize Size { get; set; } = PageSizes.A4;
     public float Margin { get; set; }
     public TextStyle DefaultStyle { get; set; } = TextStyle.Default;
-    public bool RightToLeft { get; set; }
     public Slot Header { get; } = new();
     public Slot Content { get; } = new();
     public Slot Footer { get; } = new();
