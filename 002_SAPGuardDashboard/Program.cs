@@ -51,7 +51,8 @@ public static class SapGuardProgram
         services.AddSingleton<IPdfReportGenerator, PdfReportGenerator>();
         services.AddSingleton<IExcelReportGenerator, ExcelReportGenerator>();
         services.AddSingleton<ISapGuardLocalService, SapGuardLocalService>();
-        services.AddSingleton<ILicenseService>(_ => new LicenseService(settings["LicensePublicKeyXml"] ?? string.Empty));
+        // The product's public key is not in these sources, so every licence key is refused.
+        services.AddSingleton<ILicenseService>(_ => new LicenseService(string.Empty));
         services.AddSingleton<IFileDialogService>(_ => new FolderFileDialogService(settings["FileDialogFolder"]!));
         return services;
     }

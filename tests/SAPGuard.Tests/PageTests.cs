@@ -119,7 +119,8 @@ public class PageTests : BunitContext
 
         cut.WaitForAssertion(() => Assert.Equal(4, cut.FindAll(".scenario-card").Count), Slow);
         Assert.Contains("Conservative", cut.Markup);
-        Assert.Contains(cut.FindAll("tbody tr"), row => row.TextContent.Contains("MROLE"));
+        Assert.Contains(cut.FindAll("tbody tr"), row => row.TextContent.Contains("MROLE")
+            && row.Children[1].TextContent == "Professional" && row.Children[3].TextContent == "Employee");
     }
 
     [Fact]

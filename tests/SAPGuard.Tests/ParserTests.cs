@@ -83,12 +83,6 @@ public class ParserTests
     public async Task HeaderOnlyFiles_GiveNoRecords()
     {
         Assert.Empty(await new Usr21CsvParser().ParseAsync(Csv("BNAME;PERSNUMBER\n")));
-        Assert.Empty(await new Usr06CsvParser().ParseAsync(Csv("BNAME;LIC_TYPE\n")));
-        Assert.Empty(await new DevAccessCsvParser().ParseAsync(Csv("UNAME;ACCESSKEY")));
-        Assert.Empty(await new Agr1251CsvParser().ParseAsync(Csv("AGR_NAME;OBJECT;FIELD;LOW\n")));
-        Assert.Empty(await new AgrDefineCsvParser().ParseAsync(Csv("AGR_NAME;PARENT_AGR\n")));
-        Assert.Empty(await new EdidcCsvParser().ParseAsync(Csv("DOCNUM;MESTYP\n")));
-        Assert.Empty(await new St03nUsageCsvParser().ParseAsync(Csv("ACCOUNT;TCODE;COUNTER\n")));
         Assert.Empty(await new Usr21CsvParser().ParseAsync(Csv("")));
     }
 

@@ -45,7 +45,6 @@ public static class TestHost
     {
         ["SAPGuard:DatabasePath"] = Path.Combine(Directory.CreateTempSubdirectory("sapguard-db-").FullName, "sapguard.db"),
         ["SAPGuard:DatabaseKey"] = "test-key",
-        ["SAPGuard:LicensePublicKeyXml"] = "",
         ["SAPGuard:FileDialogFolder"] = dialogFolder,
     }).Build();
 }
@@ -109,31 +108,18 @@ public class ServiceTests
     }
 
     [Fact]
-    public async Task Scenarios_AfterAnalysis_HoldTheDowngrade()
-    {
-        var (service, _) = await CreateAsync();
-        await service.AutoImportFolderAsync(SapExports.WriteFolder());
-        await service.RunAnalysisAsync();
-
-        var scenarios = await service.BuildScenariosAsync();
-
-        var change = Assert.Single(scenarios.BalancedScenario.Changes, c => c.UserName == "MROLE");
-        Assert.Equal((SapLicenseType.Professional, SapLicenseType.Employee), (change.FromType, change.ToType));
-        Assert.True(scenarios.BalancedScenario.AnnualSavings > 0);
-        Assert.Same(scenarios, service.GetCachedScenarios());
-    }
-
-    [Fact]
     public async Task SavedInactivityThreshold_MarksUsersInactive()
     {
         var (service, _) = await CreateAsync();
         await service.AutoImportFolderAsync(SapExports.WriteFolder());
         Assert.False((await service.GetUserAsync("OLDIE"))!.IsInactive);
+        Assert.Equal(0, (await service.RunAnalysisAsync()).InactiveUsers);
 
         var settings = await service.GetSettingsAsync();
         settings.InactivityThresholdDays = 30;
         await service.SaveSettingsAsync(settings);
 
+        Assert.Null(await service.GetLatestAnalysisAsync());
         Assert.True((await service.GetUsersAsync()).Single(u => u.UserName == "OLDIE").IsInactive);
         var analysis = await service.RunAnalysisAsync();
         Assert.Equal(1, analysis.InactiveUsers);

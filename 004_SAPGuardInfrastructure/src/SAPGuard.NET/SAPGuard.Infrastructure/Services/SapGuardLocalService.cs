@@ -362,9 +362,17 @@ public class SapGuardLocalService : ISapGuardLocalService
         => Task.FromResult(_latestAnalysis);
 
     public async Task<AppSettings> GetSettingsAsync() => await _settingsRepo.GetAsync();
-    public async Task SaveSettingsAsync(AppSettings settings) => await _settingsRepo.SaveAsync(settings);
+    public async Task SaveSettingsAsync(AppSettings settings)
+    {
+        await _settingsRepo.SaveAsync(settings);
+        _latestAnalysis = null;
+    }
     public async Task<List<LicensePricing>> GetPricingAsync() => await _settingsRepo.GetPricingAsync();
-    public async Task SavePricingAsync(List<LicensePricing> pricing) => await _settingsRepo.SavePricingAsync(pricing);
+    public async Task SavePricingAsync(List<LicensePricing> pricing)
+    {
+        await _settingsRepo.SavePricingAsync(pricing);
+        _latestAnalysis = null;
+    }
 
     // ─── v1.2.0 FASE F: Report Generation ───
 
