@@ -27,6 +27,25 @@ internal readonly record struct Track(bool Constant, double Size)
         var weights = tracks.Where(t => !t.Constant).Sum(t => t.Size);
         return tracks.Select(t => t.Constant ? t.Size : weights > 0 ? free * t.Size / weights : 0).ToArray();
     }
+
+    /// <summary>The height of the tallest slot, each measured in its track's width.</summary>
+    public static double Height(LayoutContext ctx, IReadOnlyCollection<Track> tracks, IReadOnlyList<Slot> slots, double width)
+    {
+        var widths = Widths(tracks, width);
+        return slots.Select((slot, i) => slot.Measure(ctx, widths[i]).Height).DefaultIfEmpty(0).Max();
+    }
+
+    /// <summary>Draws the slots side by side, each in its track's width.</summary>
+    public static void DrawAcross(LayoutContext ctx, IReadOnlyCollection<Track> tracks, IReadOnlyList<Slot> slots, XRect area)
+    {
+        var widths = Widths(tracks, area.Width);
+        var x = area.X;
+        for (var i = 0; i < slots.Count; i++)
+        {
+            slots[i].Draw(ctx, new XRect(x, area.Y, widths[i], area.Height));
+            x += widths[i];
+        }
+    }
 }
 
 internal sealed class LayoutContext
@@ -135,23 +154,11 @@ internal sealed class RowElement : Element
         return slot;
     }
 
-    public override XSize Measure(LayoutContext ctx, double width)
-    {
-        var widths = Track.Widths(_tracks, width);
-        var height = _items.Select((item, i) => item.Measure(ctx, widths[i]).Height).DefaultIfEmpty(0).Max();
-        return new XSize(_tracks.Any(t => !t.Constant) ? width : Math.Min(width, widths.Sum()), height);
-    }
+    public override XSize Measure(LayoutContext ctx, double width) => new(
+        _tracks.Any(t => !t.Constant) ? width : Math.Min(width, Track.Widths(_tracks, width).Sum()),
+        Track.Height(ctx, _tracks, _items, width));
 
-    public override void Draw(LayoutContext ctx, XRect area)
-    {
-        var widths = Track.Widths(_tracks, area.Width);
-        var x = area.X;
-        for (var i = 0; i < _items.Count; i++)
-        {
-            _items[i].Draw(ctx, new XRect(x, area.Y, widths[i], area.Height));
-            x += widths[i];
-        }
-    }
+    public override void Draw(LayoutContext ctx, XRect area) => Track.DrawAcross(ctx, _tracks, _items, area);
 }
 
 internal sealed class TableElement : Element
@@ -169,32 +176,15 @@ internal sealed class TableElement : Element
 
     private IEnumerable<Slot[]> Rows => _cells.Chunk(Math.Max(1, Columns.Count));
 
-    public double RowHeight(LayoutContext ctx, Slot[] row, double width)
-    {
-        var widths = Track.Widths(Columns, width);
-        return row.Select((cell, i) => cell.Measure(ctx, widths[i]).Height).Max();
-    }
-
-    public void DrawRow(LayoutContext ctx, Slot[] row, XRect area)
-    {
-        var widths = Track.Widths(Columns, area.Width);
-        var x = area.X;
-        for (var i = 0; i < row.Length; i++)
-        {
-            row[i].Draw(ctx, new XRect(x, area.Y, widths[i], area.Height));
-            x += widths[i];
-        }
-    }
-
-    public override XSize Measure(LayoutContext ctx, double width) => new(width, Rows.Sum(r => RowHeight(ctx, r, width)));
+    public override XSize Measure(LayoutContext ctx, double width) => new(width, Rows.Sum(r => Track.Height(ctx, Columns, r, width)));
 
     public override void Draw(LayoutContext ctx, XRect area)
     {
         var y = area.Y;
         foreach (var row in Rows)
         {
-            var height = RowHeight(ctx, row, area.Width);
-            DrawRow(ctx, row, new XRect(area.X, y, area.Width, height));
+            var height = Track.Height(ctx, Columns, row, area.Width);
+            Track.DrawAcross(ctx, Columns, row, new XRect(area.X, y, area.Width, height));
             y += height;
         }
     }
@@ -204,8 +194,8 @@ internal sealed class TableElement : Element
 
 internal sealed class TableRowElement(TableElement table, Slot[] cells) : Element
 {
-    public override XSize Measure(LayoutContext ctx, double width) => new(width, table.RowHeight(ctx, cells, width));
-    public override void Draw(LayoutContext ctx, XRect area) => table.DrawRow(ctx, cells, area);
+    public override XSize Measure(LayoutContext ctx, double width) => new(width, Track.Height(ctx, table.Columns, cells, width));
+    public override void Draw(LayoutContext ctx, XRect area) => Track.DrawAcross(ctx, table.Columns, cells, area);
 }
 
 internal sealed class TextElement : Element
