@@ -20,6 +20,14 @@ public class ParserTests
     }
 
     [Fact]
+    public async Task Usr02_ReadsEachLockFlag()
+    {
+        var rows = await new Usr02CsvParser().ParseAsync(Csv("BNAME,UFLAG\nA,0\nB,32\nC,64\nD,128\nE,192\n"));
+        Assert.Equal([UserLockStatus.Unlocked, UserLockStatus.LockedByAdmin, UserLockStatus.LockedByAdmin,
+            UserLockStatus.LockedByFailedLogon, UserLockStatus.LockedByBoth], rows.Select(r => r.LockStatus));
+    }
+
+    [Fact]
     public async Task Usr06_ReadsUsmmLicenceTypeId()
     {
         var rows = await new Usr06CsvParser().ParseAsync(Csv(

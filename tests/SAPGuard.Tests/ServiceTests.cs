@@ -27,7 +27,7 @@ public static class SapExports
             ("09_usr02.csv", "MANDT,BNAME,USTYP,TRDAT,UFLAG,GLTGB,ERDAT,CLASS\n" +
                 $"100,JSMITH,A,{Day(2)},0,99991231,20200101,52\n100,MROLE,A,{Day(1)},0,,20200101,\n" +
                 $"100,DEVUSER,A,{Day(0)},0,,,53\n100,OLDIE,A,{Day(60)},0,,,52\n100,RFC_SAP,C,,0,,,\n100,SVC_BOT,S,,0,,,\n"),
-            ("10_agr_users.csv", $"MANDT;AGR_NAME;UNAME;FROM_DAT;TO_DAT\n100;Z_FI_DISPLAY;JSMITH;{Day(100)};99991231\n100;Z_HR_ESS;MROLE;;\n"),
+            ("10_agr_users.csv", $"MANDT;AGR_NAME;UNAME;FROM_DAT;TO_DAT\n100;Z_FI_DISPLAY;JSMITH;{Day(100)};99991231\n100;Z_HR_ESS;MROLE;;\n100;Z_FI_DISPLAY;MROLE;20200101;20201231\n"),
             ("11_tstc.csv", "TCODE;TTEXT\nFB03;Display Document\nPA20;Display HR Master Data\nCATS;Time Sheet\nSM59;RFC Destinations\n"),
             ("12_rfcdes.csv", "RFCDEST;RFCTYPE;RFCDOC;RFCOPTIONS\nSFDC;3;\"Salesforce CRM, sync\";sfdc.example.com\n"),
             ("13_law.txt", "USMM LAW measurement\nHD|PRD|20261130\nUS|52|3\nUS|53|1\nEN|E1|Payroll|Employees|100|150\nEN|E2|Treasury|Contracts|10|10\n"),
@@ -72,7 +72,7 @@ public class ServiceTests
 
         Assert.Equal(new Dictionary<string, int>
         {
-            ["USR02"] = 6, ["USR21"] = 1, ["USR06"] = 1, ["DEVACCESS"] = 1, ["AGR_USERS"] = 2, ["AGR_TCODES"] = 2,
+            ["USR02"] = 6, ["USR21"] = 1, ["USR06"] = 1, ["DEVACCESS"] = 1, ["AGR_USERS"] = 3, ["AGR_TCODES"] = 2,
             ["AGR_1251"] = 1, ["AGR_DEFINE"] = 2, ["ST03N"] = 2, ["TSTC"] = 4, ["RFCDES"] = 1, ["EDIDC"] = 2, ["LAW"] = 4,
         }, counts);
         Assert.NotEqual("SQLite format 3", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(dbPath), 0, 15));
@@ -124,6 +124,23 @@ public class ServiceTests
         var analysis = await service.RunAnalysisAsync();
         Assert.Equal(1, analysis.InactiveUsers);
         Assert.Equal(OptimizationRule.InactiveUsers, (await service.GetRecommendationsAsync()).Single(r => r.UserName == "OLDIE").Rule);
+    }
+
+    [Fact]
+    public async Task SavedPricing_DropsTheResultsOfTheOldPrices()
+    {
+        var (service, _) = await CreateAsync();
+        await service.AutoImportFolderAsync(SapExports.WriteFolder());
+        await service.RunAnalysisAsync();
+        var exposure = (await service.GetUserRiskAsync("DEVUSER"))!.FinancialExposure;
+        await service.RunAuditSimulationAsync();
+        await service.BuildScenariosAsync();
+
+        await service.SavePricingAsync([new Core.Entities.LicensePricing { LicenseType = SapLicenseType.Professional, PerpetualPrice = 10000 }]);
+
+        Assert.Null(service.GetCachedAuditSimulation());
+        Assert.Null(service.GetCachedScenarios());
+        Assert.NotEqual(exposure, (await service.GetUserRiskAsync("DEVUSER"))!.FinancialExposure);
     }
 
     [Fact]

@@ -73,8 +73,9 @@ public class Usr02CsvParser : ICsvParser<SapUser>
             {
                 0 => UserLockStatus.Unlocked,
                 32 => UserLockStatus.LockedByAdmin,
-                64 => UserLockStatus.LockedByFailedLogon,
-                128 or 192 => UserLockStatus.LockedByBoth,
+                64 => UserLockStatus.LockedByAdmin,
+                128 => UserLockStatus.LockedByFailedLogon,
+                192 => UserLockStatus.LockedByBoth,
                 _ when flags > 0 => UserLockStatus.LockedByAdmin,
                 _ => UserLockStatus.Unlocked,
             };

@@ -110,7 +110,7 @@ VALUES (@un, @fn, @dept, @ut, @clt, @rlt, @ls, @lld, @cd, @vu, @sid, @cid)";
         _ => default
     };
 
-    private static DateTime? ParseNullableDate(SqliteDataReader r, string col)
+    internal static DateTime? ParseNullableDate(SqliteDataReader r, string col)
     {
         var ord = r.GetOrdinal(col);
         if (r.IsDBNull(ord)) return null;

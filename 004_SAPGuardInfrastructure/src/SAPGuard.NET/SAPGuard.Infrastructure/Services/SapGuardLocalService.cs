@@ -365,13 +365,13 @@ public class SapGuardLocalService : ISapGuardLocalService
     public async Task SaveSettingsAsync(AppSettings settings)
     {
         await _settingsRepo.SaveAsync(settings);
-        _latestAnalysis = null;
+        _latestAnalysis = null; _cachedRiskAssessments = null; _cachedAuditSimulation = null; _cachedScenarios = null;
     }
     public async Task<List<LicensePricing>> GetPricingAsync() => await _settingsRepo.GetPricingAsync();
     public async Task SavePricingAsync(List<LicensePricing> pricing)
     {
         await _settingsRepo.SavePricingAsync(pricing);
-        _latestAnalysis = null;
+        _latestAnalysis = null; _cachedRiskAssessments = null; _cachedAuditSimulation = null; _cachedScenarios = null;
     }
 
     // ─── v1.2.0 FASE F: Report Generation ───

@@ -30,7 +30,7 @@ public class RoleRepository : IRoleRepository
         using var reader = await cmd.ExecuteReaderAsync();
         var roles = new List<UserRole>();
         while (await reader.ReadAsync())
-            roles.Add(new UserRole { Id = reader.GetInt32(0), UserName = reader.GetString(reader.GetOrdinal("UserName")), RoleName = reader.GetString(reader.GetOrdinal("RoleName")) });
+            roles.Add(new UserRole { Id = reader.GetInt32(0), UserName = reader.GetString(reader.GetOrdinal("UserName")), RoleName = reader.GetString(reader.GetOrdinal("RoleName")), ValidFrom = UserRepository.ParseNullableDate(reader, "ValidFrom"), ValidTo = UserRepository.ParseNullableDate(reader, "ValidTo") });
         return roles;
     }
 

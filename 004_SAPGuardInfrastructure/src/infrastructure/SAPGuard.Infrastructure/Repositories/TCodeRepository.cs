@@ -83,7 +83,7 @@ public class TCodeRepository : ITCodeRepository
         using var reader = await cmd.ExecuteReaderAsync();
         var items = new List<UserTCodeUsage>();
         while (await reader.ReadAsync())
-            items.Add(new UserTCodeUsage { UserName = reader.GetString(reader.GetOrdinal("UserName")), TCode = reader.GetString(reader.GetOrdinal("TCode")), ExecutionCount = reader.GetInt32(reader.GetOrdinal("ExecutionCount")) });
+            items.Add(new UserTCodeUsage { UserName = reader.GetString(reader.GetOrdinal("UserName")), TCode = reader.GetString(reader.GetOrdinal("TCode")), ExecutionCount = reader.GetInt32(reader.GetOrdinal("ExecutionCount")), LastExecuted = UserRepository.ParseNullableDate(reader, "LastExecuted") });
         return items;
     }
 
