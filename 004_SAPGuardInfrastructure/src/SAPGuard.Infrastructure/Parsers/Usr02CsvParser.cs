@@ -72,8 +72,7 @@ public class Usr02CsvParser : ICsvParser<SapUser>
             return flags switch
             {
                 0 => UserLockStatus.Unlocked,
-                32 => UserLockStatus.LockedByAdmin,
-                64 => UserLockStatus.LockedByAdmin,
+                32 or 64 => UserLockStatus.LockedByAdmin,
                 128 => UserLockStatus.LockedByFailedLogon,
                 192 => UserLockStatus.LockedByBoth,
                 _ when flags > 0 => UserLockStatus.LockedByAdmin,

@@ -365,13 +365,13 @@ public class SapGuardLocalService : ISapGuardLocalService
     public async Task SaveSettingsAsync(AppSettings settings)
     {
         await _settingsRepo.SaveAsync(settings);
-        _latestAnalysis = null; _cachedRiskAssessments = null; _cachedAuditSimulation = null; _cachedScenarios = null;
+        DropKeptResults();
     }
     public async Task<List<LicensePricing>> GetPricingAsync() => await _settingsRepo.GetPricingAsync();
     public async Task SavePricingAsync(List<LicensePricing> pricing)
     {
         await _settingsRepo.SavePricingAsync(pricing);
-        _latestAnalysis = null; _cachedRiskAssessments = null; _cachedAuditSimulation = null; _cachedScenarios = null;
+        DropKeptResults();
     }
 
     // ─── v1.2.0 FASE F: Report Generation ───
@@ -462,6 +462,12 @@ public class SapGuardLocalService : ISapGuardLocalService
         await _engineRepo.ClearAsync();
         await _daRepo.ClearAsync();
         _currentLawMeasurement = null;
+        DropKeptResults();
+    }
+
+    /// <summary>Forgets the kept analysis, risk, audit and scenario results, so the next request works them out again.</summary>
+    private void DropKeptResults()
+    {
         _cachedRiskAssessments = null;
         _cachedAuditSimulation = null;
         _cachedScenarios = null;
