@@ -5,7 +5,7 @@ namespace SAPGuard.Core.Interfaces;
 /// <summary>
 /// Parses the SAP *LAW (License Audit Worksheet) output file.
 /// </summary>
-public interface ILLawParserService
+public interface ILawParserService
 {
     /// <summary>
     /// Parses a *LAW file and extracts measurement data.

@@ -3,7 +3,7 @@ using SAPGuard.Core.Enums;
 namespace SAPGuard.Core.Entities;
 
 /// <summary>
-/// Wrapper model containing all data required to generate the Word report.
+/// Wrapper model containing all data required to generate the full PDF report.
 /// </summary>
 public class FullReportData
 {
