@@ -126,7 +126,7 @@ public class LicensePricing
     public int          Id                  { get; set; }
     public SapLicenseType LicenseType       { get; set; }
     public decimal      PerpetualPrice      { get; set; }  // Net price per user
-    public decimal      AnnualSupportRate   { get; set; } = 0.22m; // 22% of perpetual price
+    public decimal      AnnualSupportRate   { get; set; } = SapDefaults.DefaultSupportRate; // 22% of perpetual price
     public decimal      AnnualSupportCost   => PerpetualPrice * AnnualSupportRate;
 }
 
@@ -159,7 +159,7 @@ public class AppSettings
     public string        CompanyName             { get; set; } = string.Empty;
     public string        SystemLandscapeDescription { get; set; } = string.Empty;
     public LicensingModel LicensingModel         { get; set; }
-    public int           InactivityThresholdDays { get; set; } = 90;
+    public int           InactivityThresholdDays { get; set; } = SapDefaults.DefaultInactivityDays;
     public decimal       PenaltyMultiplier       { get; set; } = 1.0m;
     public AppLanguage   Language                { get; set; }
     public DeploymentType DeploymentType         { get; set; }

@@ -329,7 +329,7 @@ public class SettingsPage : ComponentBase
                 {
                     LicenseType = t,
                     PerpetualPrice = SapDefaults.DefaultPerpetualPrices.GetValueOrDefault(t, 0),
-                    AnnualSupportRate = 0.22m
+                    AnnualSupportRate = SapDefaults.DefaultSupportRate
                 }).ToList();
         }
     }

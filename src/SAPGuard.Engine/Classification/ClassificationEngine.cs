@@ -102,8 +102,7 @@ public class ClassificationEngine : IClassificationEngine
 
         if (suffix.Length >= 3 && char.IsDigit(suffix[^2]) && char.IsDigit(suffix[^1]))
         {
-            var num = int.Parse(suffix[^2..]);
-            return num switch
+            return int.Parse(suffix[^2..]) switch
             {
                 1 or 2 => SapLicenseType.Professional,
                 3 => SapLicenseType.LimitedProfessional,

@@ -101,15 +101,13 @@ public class AuditSimulator : IAuditSimulator
             if (currentCount == 0 && requiredCount == 0) continue;
 
             var annualCost = GetAnnualCost(type, pricing);
-            var gap = new LicenseGap
+            gaps[type] = new LicenseGap
             {
                 LicenseType = type,
                 CurrentCount = currentCount,
                 RequiredCount = requiredCount,
                 FinancialImpact = (requiredCount - currentCount) * annualCost
             };
-
-            gaps[type] = gap;
         }
 
         return gaps;

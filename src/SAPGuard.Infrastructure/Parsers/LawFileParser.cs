@@ -13,8 +13,8 @@ namespace SAPGuard.Infrastructure.Parsers;
 /// </summary>
 public class LawFileParser : ILawFileParser
 {
-    private const string UserKeyMarker = "US";
-    private const string EngineKeyMarker = "EN";
+    private const string UserKeyMarker = SapDefaults.LawUserKey;
+    private const string EngineKeyMarker = SapDefaults.LawEngineKey;
     private const string SystemInfoMarker = "SI";
     private const string HeaderMarker = "HD";
 

@@ -195,7 +195,7 @@ CREATE INDEX IF NOT EXISTS IX_UserTCodeUsages_UserName ON UserTCodeUsages(UserNa
 CREATE INDEX IF NOT EXISTS IX_Recommendations_UserName ON Recommendations(UserName);
 CREATE INDEX IF NOT EXISTS IX_Recommendations_Rule ON Recommendations(Rule);
 
--- v2 Tables
+-- SAP table records
 CREATE TABLE IF NOT EXISTS Usr21Records (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     UserName TEXT NOT NULL COLLATE NOCASE,

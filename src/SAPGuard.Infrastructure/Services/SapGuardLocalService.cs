@@ -278,7 +278,7 @@ public class SapGuardLocalService : ISapGuardLocalService
     public async Task<List<UserRecommendation>> GetRecommendationsByRuleAsync(OptimizationRule rule)
         => await _recRepo.GetByRuleAsync(rule);
 
-    // ─── v1.2.0: Risk Assessment ───
+    // ─── Risk Assessment ───
 
     public async Task<List<UserRiskAssessment>> RunRiskAssessmentAsync()
     {
@@ -304,7 +304,7 @@ public class SapGuardLocalService : ISapGuardLocalService
             a.UserName.Equals(userName, StringComparison.OrdinalIgnoreCase));
     }
 
-    // ─── v1.2.0: Audit Simulation ───
+    // ─── Audit Simulation ───
 
     public async Task<AuditSimulationResult> RunAuditSimulationAsync()
     {
@@ -324,7 +324,7 @@ public class SapGuardLocalService : ISapGuardLocalService
 
     public AuditSimulationResult? GetCachedAuditSimulation() => _cachedAuditSimulation;
 
-    // ─── v1.2.0: Scenarios ───
+    // ─── Scenarios ───
 
     public async Task<ScenarioComparison> BuildScenariosAsync()
     {
@@ -374,7 +374,7 @@ public class SapGuardLocalService : ISapGuardLocalService
         DropKeptResults();
     }
 
-    // ─── v1.2.0 FASE F: Report Generation ───
+    // ─── Report Generation ───
 
     /// <summary>
     /// Generates a full PDF report.
