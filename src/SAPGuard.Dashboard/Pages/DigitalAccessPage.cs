@@ -77,7 +77,7 @@ public class DigitalAccessPage : ComponentBase
             builder.OpenElement(45, "td");
             builder.OpenElement(46, "span");
             builder.AddAttribute(47, "class", "access-badge");
-            builder.AddContent(48, (object)entry.AccessType);
+            builder.AddContent(48, entry.AccessType);
             builder.CloseElement();
             builder.CloseElement();
             builder.OpenElement(49, "td");

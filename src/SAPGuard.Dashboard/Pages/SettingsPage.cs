@@ -149,7 +149,7 @@ public class SettingsPage : ComponentBase
         builder.AddMarkupContent(74, "\n                ");
         builder.OpenElement(75, "select");
         builder.AddAttribute(76, "class", "form-select");
-        builder.AddAttribute(77, "value", BindConverter.FormatValue<LicensingModel>(settings.LicensingModel));
+        builder.AddAttribute(77, "value", BindConverter.FormatValue(settings.LicensingModel));
         builder.AddAttribute(78, "onchange", EventCallback.Factory.CreateBinder<LicensingModel>(this,
             value => settings.LicensingModel = value, settings.LicensingModel));
         builder.SetUpdatesAttributeName("value");

@@ -31,9 +31,8 @@ public class DatabaseService : IDisposable
     public async Task InitializeAsync()
     {
         var conn = GetConnection();
-        var schema = GetSchemaScript();
         using var cmd = conn.CreateCommand();
-        cmd.CommandText = schema;
+        cmd.CommandText = GetSchemaScript();
         await cmd.ExecuteNonQueryAsync();
     }
 

@@ -1,8 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Threading.Tasks;
 using SAPGuard.Core.Constants;
 using SAPGuard.Core.Entities;
 using SAPGuard.Core.Enums;
@@ -452,7 +447,7 @@ public class SapGuardLocalService : ISapGuardLocalService
 
     // ─── Import Management ───
 
-    /// <summary>Clears all loaded data so fresh voids can be imported.</summary>
+    /// <summary>Clears all loaded data so fresh exports can be imported.</summary>
     public async Task ClearAllDataAsync()
     {
         await _userRepo.ClearAsync();
@@ -571,7 +566,7 @@ public class SapGuardLocalService : ISapGuardLocalService
                 };
                 if (count > 0) results[fileType] = count;
             }
-            catch { /* Skip files that fail — some voids are optional */ }
+            catch { /* Skip files that fail — some exports are optional */ }
         }
 
         foreach (var file in lawFiles.Take(1))
@@ -588,7 +583,7 @@ public class SapGuardLocalService : ISapGuardLocalService
     }
 
     /// <summary>
-    /// Detects what SAP void type a CSV file contains based on its headers.
+    /// Detects what SAP table a CSV file contains based on its headers.
     /// </summary>
     private static async Task<string?> DetectFileTypeAsync(string filePath)
     {

@@ -353,7 +353,7 @@ public class PdfReportGenerator : IPdfReportGenerator
         // Critical & High risk findings (compact)
         if (sim.TopFindings.Count > 0)
         {
-            col.Item().PaddingTop(10).Text($"{_loc.Get("AuditFindings")}").Bold().FontSize(11);
+            col.Item().PaddingTop(10).Text(_loc.Get("AuditFindings")).Bold().FontSize(11);
             foreach (var f in sim.TopFindings)
             {
                 col.Item().PaddingTop(4).Border(1).BorderColor(Colors.Grey.Lighten2).Background(Colors.White).Row(cardRow =>
@@ -547,7 +547,7 @@ public class PdfReportGenerator : IPdfReportGenerator
                 {
                     if (savings > 0)
                     {
-                        float fill = (float)((double)savings / (double)maxSavings);
+                        float fill = (float)(savings / maxSavings);
                         barRow.RelativeItem((int)Math.Max(1, fill * 100)).Background(barColor).AlignCenter().AlignMiddle().Text($"${savings:N0}").FontSize(8).FontColor(Colors.White).Bold();
                         if (fill < 1f)
                             barRow.RelativeItem((int)((1 - fill) * 100));
