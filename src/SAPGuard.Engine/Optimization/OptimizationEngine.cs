@@ -140,7 +140,7 @@ public class OptimizationEngine : IOptimizationEngine
 
     // ───────────────────────────────────────────────────────────
     // RULE 2: Unassigned Users (no license)
-    // Counted as Professional in audit; default target NUTZER
+    // Counted as Professional in audit; default target Employee
     // ───────────────────────────────────────────────────────────
     private List<UserRecommendation> Rule2_UnassignedUsers(
         List<SapUser> users, List<LicensePricing> pricing) =>
