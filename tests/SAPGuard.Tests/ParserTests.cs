@@ -20,6 +20,15 @@ public class ParserTests
     }
 
     [Fact]
+    public async Task SemicolonExports_KeepAnUnquotedCommaInItsField()
+    {
+        var usr21 = await new Usr21CsvParser().ParseAsync(Csv("BNAME;NAME_TEXT;SMTP_ADDR\nJROE;Roe, Jane;jroe@example.com\n"));
+        var rfc = await new RfcDesCsvParser().ParseAsync(Csv("RFCDEST;RFCTYPE;RFCDOC;RFCOPTIONS\nSFDC;3;Salesforce CRM, sync;sfdc.example.com\n"));
+        Assert.Equal(("Roe, Jane", "jroe@example.com"), (usr21[0].NameText, usr21[0].Email));
+        Assert.Equal(("Salesforce CRM, sync", "sfdc.example.com"), (rfc[0].Description, rfc[0].TargetHost));
+    }
+
+    [Fact]
     public async Task Usr02_ReadsEachLockFlag()
     {
         var rows = await new Usr02CsvParser().ParseAsync(Csv("BNAME,UFLAG\nA,0\nB,32\nC,64\nD,128\nE,192\n"));

@@ -84,6 +84,7 @@ public class ServiceTests
             (recs["JSMITH"].Rule, recs["JSMITH"].ToType));
         Assert.Equal(SapLicenseType.Professional, (await service.GetUserAsync("DEVUSER"))!.RecommendedLicenseType);
         Assert.Same(analysis, await service.GetLatestAnalysisAsync());
+        Assert.NotNull((await service.GetSettingsAsync()).LastAnalysisDate);
 
         Assert.Equal([EngineComplianceStatus.MeasurementError, EngineComplianceStatus.Compliant],
             (await service.GetEnginesAsync()).Select(e => e.ComplianceStatus));

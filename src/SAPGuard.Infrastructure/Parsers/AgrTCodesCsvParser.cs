@@ -25,12 +25,13 @@ public class AgrTCodesCsvParser : ICsvParser<RoleTCode>
 
         var headers = Usr02CsvParser.ParseCsvLine(headerLine);
         var colMap = Usr02CsvParser.BuildColumnMap(headers);
+        var delimiter = Usr02CsvParser.DelimiterOf(headerLine);
 
         while (await reader.ReadLineAsync() is { } line)
         {
             if (string.IsNullOrWhiteSpace(line)) continue;
 
-            var fields = Usr02CsvParser.ParseCsvLine(line);
+            var fields = Usr02CsvParser.ParseCsvLine(line, delimiter);
             var item = new RoleTCode
             {
                 RoleName = Usr02CsvParser.GetField(fields, colMap, "AGR_NAME"),

@@ -29,12 +29,13 @@ public class Usr02CsvParser : ICsvParser<SapUser>
 
         var headers = ParseCsvLine(headerLine);
         var colMap = BuildColumnMap(headers);
+        var delimiter = DelimiterOf(headerLine);
 
         while (await reader.ReadLineAsync() is { } line)
         {
             if (string.IsNullOrWhiteSpace(line)) continue;
 
-            var fields = ParseCsvLine(line);
+            var fields = ParseCsvLine(line, delimiter);
             var user = new SapUser
             {
                 UserName = GetField(fields, colMap, "BNAME"),
@@ -117,12 +118,13 @@ public class Usr02CsvParser : ICsvParser<SapUser>
         if (headerLine is null) return items;
 
         var colMap = BuildColumnMap(ParseCsvLine(headerLine));
+        var delimiter = DelimiterOf(headerLine);
 
         while (await reader.ReadLineAsync() is { } line)
         {
             if (string.IsNullOrWhiteSpace(line)) continue;
 
-            var fields = ParseCsvLine(line);
+            var fields = ParseCsvLine(line, delimiter);
             var item = map(column => GetField(fields, colMap, column));
             if (keep(item))
                 items.Add(item);
@@ -131,10 +133,13 @@ public class Usr02CsvParser : ICsvParser<SapUser>
         return items;
     }
 
-    internal static string[] ParseCsvLine(string line)
-    {
-        const string Delimiters = ",;\t";
+    /// <summary>The delimiter of an export: tab, semicolon or comma, whichever its header line holds (in that order).</summary>
+    internal static string DelimiterOf(string headerLine) =>
+        headerLine.Contains('\t') ? "\t" : headerLine.Contains(';') ? ";" : ",";
 
+    /// <summary>Splits a line on <paramref name="delimiters"/> (any of the three where not given) outside quotes.</summary>
+    internal static string[] ParseCsvLine(string line, string delimiters = ",;\t")
+    {
         var result = new List<string>();
         var current = new System.Text.StringBuilder();
         var inQuotes = false;
@@ -142,7 +147,7 @@ public class Usr02CsvParser : ICsvParser<SapUser>
         foreach (var ch in line)
         {
             if (ch == '"') { inQuotes = !inQuotes; continue; }
-            if (Delimiters.Contains(ch) && !inQuotes) { result.Add(current.ToString().Trim()); current.Clear(); continue; }
+            if (delimiters.Contains(ch) && !inQuotes) { result.Add(current.ToString().Trim()); current.Clear(); continue; }
             current.Append(ch);
         }
         result.Add(current.ToString().Trim());

@@ -25,7 +25,8 @@ public class SettingsRepository : ISettingsRepository
             InactivityThresholdDays = r.GetInt32(r.GetOrdinal("InactivityThresholdDays")),
             CompanyName = r.GetString(r.GetOrdinal("CompanyName")),
             SystemLandscapeDescription = r.GetString(r.GetOrdinal("SystemLandscapeDescription")),
-            PenaltyMultiplier = (decimal)r.GetDouble(r.GetOrdinal("PenaltyMultiplier"))
+            PenaltyMultiplier = (decimal)r.GetDouble(r.GetOrdinal("PenaltyMultiplier")),
+            LastAnalysisDate = UserRepository.ParseNullableDate(r, "LastAnalysisDate")
         };
     }
 
