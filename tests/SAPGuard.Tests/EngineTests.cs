@@ -37,7 +37,7 @@ public class EngineTests
         Assert.Equal(SapLicenseType.Unknown, engine.ClassifyTCode("Y01"));
         Assert.Equal((SapLicenseType.Professional, ClassificationLayer.ActivityTypeMatch), (engine.ClassifyTCode("XD02"), engine.GetClassificationLayer("XD02")));
         Assert.Equal(SapLicenseType.LimitedProfessional, engine.ClassifyTCode("XD03N"));
-        Assert.Equal(SapLicenseType.Unknown, engine.ClassifyTCode("NOTHING"));
+        Assert.Equal((SapLicenseType.Unknown, ClassificationLayer.Unclassified), (engine.ClassifyTCode("NOTHING"), engine.GetClassificationLayer("NOTHING")));
         Assert.Equal(SapLicenseType.Developer, engine.DetermineUserLicenseType(["PA20", "FB03", "SE38", "ZTEST"]));
         Assert.Equal(SapLicenseType.Unknown, engine.DetermineUserLicenseType(["ZTEST", ""]));
     }
@@ -196,6 +196,7 @@ public class EngineTests
         Assert.Equal(
             new[] { "Unclassified", "UnderLicensed", "DigitalAccess", "Engine", "Inactive", "OverLicensed", "Locked", "NonDialog" }.Select(k => loc.Get("AF.Cat." + k)),
             result.TopFindings.Select(f => f.Category));
+        Assert.Equal(Enumerable.Range(1, 8), result.TopFindings.Select(f => f.Rank));
         var unclassified = result.TopFindings[0];
         Assert.Equal((1, RiskBucket.Critical, 3 * 707m, 1, "SAP Note 1539498"),
             (unclassified.Rank, unclassified.Severity, unclassified.FinancialExposure, unclassified.AffectedUsers, unclassified.SapNoteReference));

@@ -72,7 +72,9 @@ public class ClassificationEngine : IClassificationEngine
                 return ClassificationLayer.PatternMatch;
         }
 
-        return ClassificationLayer.ActivityTypeMatch;
+        return ClassifyBySuffix(tCode) == SapLicenseType.Unknown
+            ? ClassificationLayer.Unclassified
+            : ClassificationLayer.ActivityTypeMatch;
     }
 
     public SapLicenseType DetermineUserLicenseType(IEnumerable<string> tCodes)

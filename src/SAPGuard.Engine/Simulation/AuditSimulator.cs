@@ -143,7 +143,6 @@ public class AuditSimulator : IAuditSimulator
         {
             findings.Add(new AuditFinding
             {
-                Rank = rank++,
                 Category = _loc.Get("AF.Cat.Unclassified"),
                 Finding = _loc.Get("AF.Find.Unclassified", unclassifiedCount),
                 Impact = _loc.Get("AF.Imp.Unclassified", unclassifiedCount, unclassifiedCount * profAnnualCost * 3),
@@ -163,7 +162,6 @@ public class AuditSimulator : IAuditSimulator
                 .Sum(u => GetAnnualCost(u.CurrentLicenseType, pricing));
             findings.Add(new AuditFinding
             {
-                Rank = rank++,
                 Category = _loc.Get("AF.Cat.Inactive"),
                 Finding = _loc.Get("AF.Find.Inactive", inactiveCount),
                 Impact = _loc.Get("AF.Imp.Inactive", inactiveSavings),
@@ -183,7 +181,6 @@ public class AuditSimulator : IAuditSimulator
                 .Sum(a => a.PotentialSavings);
             findings.Add(new AuditFinding
             {
-                Rank = rank++,
                 Category = _loc.Get("AF.Cat.OverLicensed"),
                 Finding = _loc.Get("AF.Find.OverLicensed", overCount),
                 Impact = _loc.Get("AF.Imp.OverLicensed", overSavings),
@@ -202,7 +199,6 @@ public class AuditSimulator : IAuditSimulator
                 .Sum(a => a.FinancialExposure);
             findings.Add(new AuditFinding
             {
-                Rank = rank++,
                 Category = _loc.Get("AF.Cat.UnderLicensed"),
                 Finding = _loc.Get("AF.Find.UnderLicensed", underCount),
                 Impact = _loc.Get("AF.Imp.UnderLicensed", exposure * 3),
@@ -220,7 +216,6 @@ public class AuditSimulator : IAuditSimulator
         {
             findings.Add(new AuditFinding
             {
-                Rank = rank++,
                 Category = _loc.Get("AF.Cat.Locked"),
                 Finding = _loc.Get("AF.Find.Locked", lockedCount),
                 Impact = _loc.Get("AF.Imp.Locked"),
@@ -236,7 +231,6 @@ public class AuditSimulator : IAuditSimulator
         {
             findings.Add(new AuditFinding
             {
-                Rank = rank++,
                 Category = _loc.Get("AF.Cat.NonDialog"),
                 Finding = _loc.Get("AF.Find.NonDialog", nonDialogCount),
                 Impact = _loc.Get("AF.Imp.NonDialog"),
@@ -253,7 +247,6 @@ public class AuditSimulator : IAuditSimulator
         {
             findings.Add(new AuditFinding
             {
-                Rank = rank++,
                 Category = _loc.Get("AF.Cat.DigitalAccess"),
                 Finding = _loc.Get("AF.Find.DigitalAccess", highRiskDigital),
                 Impact = _loc.Get("AF.Imp.DigitalAccess"),
@@ -271,7 +264,6 @@ public class AuditSimulator : IAuditSimulator
         {
             findings.Add(new AuditFinding
             {
-                Rank = rank++,
                 Category = _loc.Get("AF.Cat.Engine"),
                 Finding = _loc.Get("AF.Find.Engine", suspiciousEngines),
                 Impact = _loc.Get("AF.Imp.Engine"),
@@ -282,9 +274,12 @@ public class AuditSimulator : IAuditSimulator
             });
         }
 
-        return findings.OrderByDescending(f => f.Severity)
+        var ranked = findings.OrderByDescending(f => f.Severity)
             .ThenByDescending(f => f.FinancialExposure)
             .ToList();
+        foreach (var finding in ranked)
+            finding.Rank = rank++;
+        return ranked;
     }
 
     private static decimal GetAnnualCost(SapLicenseType type, List<LicensePricing> pricing)
