@@ -64,6 +64,11 @@ public class ReportTests
         Assert.Contains("OLDUSER", text);
         Assert.Contains(data.AuditSimulation!.TopFindings[0].Remediation.Split(' ')[0], text);
         Assert.All(pages, (p, i) => Assert.Contains($"Page {i + 1} of {pages.Count}", p));
+
+        // Engines and risk assessments alone still make the key findings.
+        (data.AuditSimulation, data.Scenarios, data.DigitalAccessEntries) = (null, null, []);
+        using var enginesAndRisk = PdfDocument.Open(await new PdfReportGenerator(loc).GenerateFullReportAsync(data));
+        Assert.Contains(loc.Get("KeyFindings"), string.Join(" ", enginesAndRisk.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text)));
     }
 
     [Fact]

@@ -191,7 +191,7 @@ public class PdfReportGenerator : IPdfReportGenerator
         var hasEngines = data.Engines.Count > 0;
         var hasRisk = data.RiskAssessments.Count > 0;
         
-        if (!hasAudit && !hasScenarios && !hasDigitalAccess) return;
+        if (!hasAudit && !hasScenarios && !hasDigitalAccess && !hasEngines && !hasRisk) return;
 
         col.Item().PaddingTop(14).Row(titleRow =>
         {
