@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using SAPGuard.Core.Interfaces;
 using SAPGuard.Dashboard.Components;
 using SAPGuard.Dashboard.Pages;
+using SAPGuard.Infrastructure.Repositories;
 
 namespace SAPGuard.Tests;
 
@@ -124,6 +125,21 @@ public class PageTests : BunitContext
     }
 
     [Fact]
+    public async Task AuditAndScenarios_WhenTheDatabaseFails_ShowTheError()
+    {
+        await StartAsync();
+        Services.GetRequiredService<DatabaseService>().GetConnection().Close();
+        var audit = Render<AuditSimulationPage>();
+        var scenarios = Render<ScenarioPage>();
+
+        audit.Find("button.btn-danger").Click();
+        scenarios.Find("button.btn-primary").Click();
+
+        audit.WaitForAssertion(() => Assert.StartsWith("❌ Run Audit Simulation: ", audit.Find(".error-banner").TextContent));
+        scenarios.WaitForAssertion(() => Assert.StartsWith("❌ Build Scenarios: ", scenarios.Find(".error-banner").TextContent));
+    }
+
+    [Fact]
     public async Task Reports_WritesThePdfIntoTheDialogFolder()
     {
         await StartAsync();
@@ -141,7 +157,10 @@ public class PageTests : BunitContext
     {
         var service = await StartAsync(imported: false);
         var cut = Render<SettingsPage>();
-        cut.WaitForAssertion(() => Assert.True(cut.Find(".action-bar button").HasAttribute("disabled")));
+        cut.WaitForAssertion(() => Assert.False(cut.Find(".action-bar button").HasAttribute("disabled")));
+        cut.Find(".action-bar button").Click();
+        cut.WaitForAssertion(() => Assert.Equal("This field is required", cut.Find(".field-error").TextContent));
+        Assert.True(cut.Find(".action-bar button").HasAttribute("disabled"));
 
         cut.Find("input[type=text]").Change("Fabrikam Ltd");
         cut.Find("input[type=number]").Change("45");

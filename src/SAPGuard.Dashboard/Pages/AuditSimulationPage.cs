@@ -14,6 +14,7 @@ public class AuditSimulationPage : ComponentBase
     [Inject] private ISapGuardLocalService Service { get; set; } = null!;
     private AuditSimulationResult? _result;
     private bool _isRunning = false;
+    private string? _errorMessage;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -475,6 +476,14 @@ public class AuditSimulationPage : ComponentBase
             builder.CloseElement();
             builder.CloseElement();
         }
+        if (!string.IsNullOrEmpty(_errorMessage))
+        {
+            builder.OpenElement(328, "div");
+            builder.AddAttribute(329, "class", "error-banner");
+            builder.AddMarkupContent(330, "❌ ");
+            builder.AddContent(331, _errorMessage);
+            builder.CloseElement();
+        }
     }
 
     protected override void OnInitialized()
@@ -485,8 +494,11 @@ public class AuditSimulationPage : ComponentBase
     private async Task RunSimulation()
     {
         _isRunning = true;
+        _errorMessage = null;
         StateHasChanged();
-        try { _result = await Service.RunAuditSimulationAsync(); } catch (Exception) { } finally { _isRunning = false; }
+        try { _result = await Service.RunAuditSimulationAsync(); }
+        catch (Exception ex) { _errorMessage = Loc.Get("RunAuditSim") + ": " + ex.Message; }
+        finally { _isRunning = false; }
     }
 
     private string GetPercent(int count) => _result is not null && _result.TotalUsersAnalyzed != 0

@@ -16,6 +16,7 @@ public class ScenarioPage : ComponentBase
     private ScenarioComparison? _comparison;
     private LicenseScenario? _selectedScenario;
     private bool _isRunning;
+    private string? _errorMessage;
 
     [Inject]
     private ILocalizationService Loc { get; set; } = default!;
@@ -55,6 +56,15 @@ public class ScenarioPage : ComponentBase
 
             if (_selectedScenario is not null && _selectedScenario.Changes.Count > 0)
                 RenderChanges(builder, _selectedScenario);
+        }
+
+        if (!string.IsNullOrEmpty(_errorMessage))
+        {
+            builder.OpenElement(5, "div");
+            builder.AddAttribute(6, "class", "error-banner");
+            builder.AddMarkupContent(7, "❌ ");
+            builder.AddContent(8, _errorMessage);
+            builder.CloseElement();
         }
     }
 
@@ -314,13 +324,17 @@ public class ScenarioPage : ComponentBase
     private async Task BuildScenarios()
     {
         _isRunning = true;
+        _errorMessage = null;
         StateHasChanged();
         try
         {
             _comparison = await Service.BuildScenariosAsync();
             _selectedScenario = _comparison.BalancedScenario;
         }
-        catch { }
+        catch (Exception ex)
+        {
+            _errorMessage = Loc.Get("BuildScenarios") + ": " + ex.Message;
+        }
         finally { _isRunning = false; }
     }
 

@@ -296,7 +296,7 @@ public class SettingsPage : ComponentBase
         builder.OpenElement(165, "button");
         builder.AddAttribute(166, "class", "btn btn-primary btn-lg");
         builder.AddAttribute(167, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SaveSettings));
-        builder.AddAttribute(168, "disabled", !IsValid);
+        builder.AddAttribute(168, "disabled", _showValidation && !IsValid);
         builder.AddMarkupContent(169, "\n            💾 ");
         builder.AddContent(170, Loc.Get("SaveSettings"));
         builder.CloseElement();
