@@ -132,7 +132,6 @@ public class AuditSimulator : IAuditSimulator
         List<LicensePricing> pricing)
     {
         var findings = new List<AuditFinding>();
-        var rank = 1;
 
         var dialogUsers = users.Where(u => u.UserType == SapUserType.Dialog).ToList();
         var profAnnualCost = GetAnnualCost(SapLicenseType.Professional, pricing);
@@ -277,6 +276,7 @@ public class AuditSimulator : IAuditSimulator
         var ranked = findings.OrderByDescending(f => f.Severity)
             .ThenByDescending(f => f.FinancialExposure)
             .ToList();
+        var rank = 1;
         foreach (var finding in ranked)
             finding.Rank = rank++;
         return ranked;
